@@ -17,7 +17,7 @@ public sealed record RandoSettings
     public int Seed { get; init; }
 
     public bool RandomItems { get; init; } = true;
-    public ItemMode ItemMode { get; init; } = ItemMode.PlaceOnly;
+    public ItemMode ItemMode { get; init; } = ItemMode.Shuffle;
     public bool IncludeChris { get; init; } = true;
     public bool HiddenKeyItems { get; init; }
     public int RatioAmmo { get; init; } = 16;

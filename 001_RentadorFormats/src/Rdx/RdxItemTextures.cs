@@ -13,11 +13,11 @@ public static class RdxItemTextures
         var ids = new int[originalIds.Count]; var remap = new Dictionary<int, int>(); var next = layout.ItemTextureStart;
         // Each distinct original id with a texture gets the next group in first-seen order: ids
         // [5,7,5] from start 10 give [10,11,10], count 2. Slots without a texture stay -1.
-        for (var i = 0; i < originalIds.Count; i++) { ids[i] = -1; if (layout.ItemModels[i].HasN64Texture) { if (!remap.TryGetValue(originalIds[i], out var id)) { remap[originalIds[i]] = id = next++; } ids[i] = id; } }
+        for (var i = 0; i < originalIds.Count; i++) { ids[i] = -1; if (layout.ItemModels[i].HasTextures) { if (!remap.TryGetValue(originalIds[i], out var id)) { remap[originalIds[i]] = id = next++; } ids[i] = id; } }
         var count = next - layout.ItemTextureStart; var expected = new List<int>(); var seen = new HashSet<int>();
         // For each new item id, in item order, this takes the group of the first textured slot
         // holding it.
-        for (var i = 0; i < items.Length; i++) { if (layout.ItemModels[i].HasN64Texture && seen.Add(items[i].ItemId)) { expected.Add(ids[i]); } }
+        for (var i = 0; i < items.Length; i++) { if (layout.ItemModels[i].HasTextures && seen.Add(items[i].ItemId)) { expected.Add(ids[i]); } }
         // An identity order needs no rebuild, so the same instance is returned.
         if (expected.SequenceEqual(Enumerable.Range(layout.ItemTextureStart, count))) { return patched; }
         // Groups outside the item range keep their places.

@@ -400,11 +400,11 @@ public sealed class EnemyRandomizer
         bool secondType = RdxEnemyLayout.Read(rebuilt).Enemies.Any(e => e.Type is > 0 and <= 30 && e.Type != kind.Type);
         List<RoomId> rooms = [.. plan.Select(d => d.Room).Distinct()];
         return new EnemyRoomChange(
-            Id: room.Id,
-            Room: room.Key, Count: count,
-            Was: [.. room.Targets.Select(t => t.Type)],
-            Kind: kind, Donors: rooms,
-            Donor: secondType ? null : rooms[0]
+            Room: room.Id,
+            Key: room.Key, Count: count,
+            OldTypes: [.. room.Targets.Select(t => t.Type)],
+            NewKind: kind, Donors: rooms,
+            SoundFrom: secondType ? null : rooms[0]
         );
     }
 

@@ -202,7 +202,7 @@ public sealed class ItemPatcher
         {
             // Rows are 36 bytes, with a little-endian 16-bit ItemId at +4. Slot 2 sits at table
             // offset + 76.
-            int iid = file.TableOffsetOf(RdxTable.ItemRow) + s * 36 + 4;
+            int iid = file.TableOffsetOf(RdxTable.Items) + s * 36 + 4;
             int cur = b[iid] | b[iid + 1] << 8;
             // A slot already holding the target is left alone and logged nowhere, so repeat runs
             // are harmless.
@@ -295,7 +295,7 @@ public sealed class ItemPatcher
             // written.
             var file = _rooms.TryGetValue(variant, out var b) ? new RdxFile(b) : _archive.ReadRoom(variant);
             var items = file.Items;
-            int iid = file.TableOffsetOf(RdxTable.ItemRow);
+            int iid = file.TableOffsetOf(RdxTable.Items);
             for (int i = 0; i < items.Length; i++)
             {
                 foreach (var p in patches)

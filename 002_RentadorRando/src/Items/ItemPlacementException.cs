@@ -1,6 +1,5 @@
 using Rentador.Formats;
 using Rentador.Rando.Data;
-using Rentador.Rando.Logic;
 
 namespace Rentador.Rando.Items;
 

@@ -317,7 +317,7 @@ public sealed class ItemPlacer(ItemGraph graph, ItemCatalog items, RandoSettings
         }
         free = free.Except(reserved).ToList();
 
-        if (_settings.ItemMode == ItemMode.Shuffled)
+        if (_settings.ItemMode == ItemMode.Shuffle)
         {
             FillShuffled(free);
             return;

@@ -64,7 +64,7 @@ public sealed record StartInventory(string Character, IReadOnlyList<InventoryIte
             }
         }
         // one weighted extra item
-        Add(rng.NextWeighted((21, 0.6), (25, 0.25), (20, 0.15)), 1);
+        Add(rng.NextWeighted([(21, 0.6), (25, 0.25), (20, 0.15)]), 1);
         return new StartInventory(character, list);
     }
 }

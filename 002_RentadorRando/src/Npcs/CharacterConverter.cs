@@ -69,7 +69,7 @@ public static class CharacterConverter
 
         // Several PLD parts may share one object; their vertices go into one list and one set of
         // bands.
-        foreach (var group in map.GroupBy(m => m.obj))
+        foreach (var group in map.GroupBy(m => m.ParentObjectId))
         {
             int obj = group.Key;
             var vertices = new List<(Vector3 position, Vector3 normal)>();

@@ -46,17 +46,17 @@ public static class PlayerModel
             int model = -1;
             foreach ((ModelPageBlock block, int i) in layout.Page.Blocks.Select((b, i) => (b, i)))
             {
-                // ModelInfo blocks are counted from zero, so PonytailModel is the fifth one.
-                if (block.Kind == ModelPageBlockKind.ModelInfo) model++;
-                // A label block directly before the replaced model is dropped. The converted page
+                // Model blocks are counted from zero, so PonytailModel is the fifth one.
+                if (block.Kind == ModelPageBlockKind.Model) model++;
+                // The skin table directly before the replaced model is dropped. The converted page
                 // carries a single model block, which Single() enforces.
-                if (i == first - 1 && block.Kind == ModelPageBlockKind.ModelLabel) continue;
-                if (block.Kind == ModelPageBlockKind.Null) { pages.Write(0); continue; }
+                if (i == first - 1 && block.Kind == ModelPageBlockKind.Skin) continue;
+                if (block.Kind == ModelPageBlockKind.Empty) { pages.Write(0); continue; }
 
                 byte[] data;
                 if (i == first)
                     data = converted.Page.Blocks.Single().Model.ToBytes((int) stream.Position + 4);
-                else if (block.Kind == ModelPageBlockKind.ModelInfo && model == PonytailModel)
+                else if (block.Kind == ModelPageBlockKind.Model && model == PonytailModel)
                 {
                     NjModel? strip = block.Model;
                     if (strip != null)
