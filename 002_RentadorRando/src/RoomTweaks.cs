@@ -10,12 +10,14 @@ namespace Rentador.Rando;
 /// </summary>
 public static class RoomTweaks
 {
-    /// <summary>Every tweak; <see cref="Apply"/> runs the ones that hold for the settings.</summary>
+    /// <summary>Every tweak; <see cref="Apply"/> runs the ones that hold for the settings. Offsets are
+    /// file offsets, like the map's.</summary>
     public static IReadOnlyList<RoomTweak> All { get; } =
     [
-        new("1020", TweakMode.Always, "the pickup table's bounds guard stops one entry short") { Nop = new(0x00, 0x00) },
-        new("2050", TweakMode.ItemsOnly, "the pickup only shows once the room's event has run") { Patch = (0x00, 0x00), Flag = (3, 0x00, 1) },
-        new("4030", TweakMode.DoorsOnly, "the stray pickup entry only guards the door's wiring") { Nop = new(0x00, 0x00), KeepDoors = true },
+        new("1020", TweakMode.Always, "the pickup table's bounds guard stops one entry short") { Nop = new(0x8100, 0x8100) },
+        // The check at 0x8100 (ck group 3 flag 0x20) wants the flag clear; the patch wants it set, and the flag is set as the room starts.
+        new("2050", TweakMode.ItemsOnly, "the pickup only shows once the room's event has run") { Patch = (0x8105, 1), Flag = (3, 0x20, 1) },
+        new("4030", TweakMode.DoorsOnly, "the stray pickup entry only guards the door's wiring") { Nop = new(0x8100, 0x810F), KeepDoors = true },
     ];
 
     /// <summary>The door opcodes a <see cref="RoomTweak.KeepDoors"/> nop must leave alone.</summary>
@@ -24,11 +26,11 @@ public static class RoomTweaks
     /// <summary>The pickup flag (group 7) the courtyard's story checks read: the emblem's.</summary>
     public const int CourtyardFlag = 0x04;
 
-    /// <summary>Flag 0x1F of layer 4, the side pack's, set as a new game starts.</summary>
+    /// <summary>Player state flag (group 0x0A) 0x1F, the side pack's, set as a new game starts.</summary>
     private static readonly RoomTweak[] SidePack =
     [
-        new("1000", TweakMode.Always, "Claire starts with the side pack") { Flag = (4, 0x1F, 1) },
-        new("8180", TweakMode.Always, "Chris starts with the side pack") { Flag = (4, 0x1F, 1) },
+        new("1000", TweakMode.Always, "Claire starts with the side pack") { Flag = (0x0A, 0x1F, 1) },
+        new("8180", TweakMode.Always, "Chris starts with the side pack") { Flag = (0x0A, 0x1F, 1) },
     ];
 
     /// <summary>
