@@ -14,10 +14,10 @@ public static class RoomTweaks
     /// file offsets, like the map's.</summary>
     public static IReadOnlyList<RoomTweak> All { get; } =
     [
-        new("1020", TweakMode.Always, "the pickup table's bounds guard stops one entry short") { Nop = new(0x8100, 0x8100) },
-        // The check at 0x8100 (ck group 3 flag 0x20) wants the flag clear; the patch wants it set, and the flag is set as the room starts.
-        new("2050", TweakMode.ItemsOnly, "the pickup only shows once the room's event has run") { Patch = (0x8105, 1), Flag = (3, 0x20, 1) },
-        new("4030", TweakMode.DoorsOnly, "the stray pickup entry only guards the door's wiring") { Nop = new(0x8100, 0x810F), KeepDoors = true },
+        new("1020", TweakMode.Always, "the pickup table's bounds guard stops one entry short") { Nop = new(0x8020, 0x8020) },
+        // The check at 0x800A (ck group 3 flag 0x21) wants the flag clear; the patch wants it set, and the flag is set as the room starts.
+        new("2050", TweakMode.ItemsOnly, "the pickup only shows once the room's event has run") { Patch = (0x800F, 1), Flag = (3, 0x21, 1) },
+        new("4030", TweakMode.DoorsOnly, "the stray pickup entry only guards the door's wiring") { Nop = new(0x8011, 0x8016), KeepDoors = true },
     ];
 
     /// <summary>The door opcodes a <see cref="RoomTweak.KeepDoors"/> nop must leave alone.</summary>
