@@ -121,10 +121,10 @@ public static class StandInRooms
             builder.Boundaries = [Wall(-4, -4, 4, 108), Wall(100, -4, 4, 108), Wall(-4, -4, 108, 4), Wall(-4, 100, 108, 4)];
         }
         // Page 0 is the room's own (no textures), then a textured page per enemy; one texture
-        // group per enemy type and version; a motion per enemy and three more, or one alone.
+        // group per enemy type and version; a motion per enemy and three more (the three an enemy-less room holds, so enemies can be added).
         var kinds = enemies.Select(e => (e.Type, e.Version)).Distinct().ToList();
         builder.Models = RdxPageList.FromPages(0, [Enumerable.Repeat((byte)0xFF, 16).ToArray(), .. enemies.Select(e => (ReadOnlyMemory<byte>)EnemyModel(e.Type))], 64);
-        builder.Motions = RdxPageList.FromPages(0, [.. Enumerable.Range(0, enemies.Length == 0 ? 1 : enemies.Length + 3).Select(i => (ReadOnlyMemory<byte>)Enumerable.Repeat((byte)i, 16).ToArray())], 4);
+        builder.Motions = RdxPageList.FromPages(0, [.. Enumerable.Range(0, enemies.Length + 3).Select(i => (ReadOnlyMemory<byte>)Enumerable.Repeat((byte)i, 16).ToArray())], 4);
         builder.Textures = RdxTextureList.FromGroups(0, [.. kinds.Select(k => (ReadOnlyMemory<byte>)Texture(k.Type))], 64, 64);
 
         ReadOnlyMemory<byte> Hex(string s) => Convert.FromHexString(s.Replace(" ", ""));
