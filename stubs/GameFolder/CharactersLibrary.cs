@@ -8,7 +8,7 @@ namespace Rentador.Stubs;
 public static partial class StandInCharacters
 {
     /// <summary>The library's characters.</summary>
-    public static readonly IReadOnlyList<string> LibraryIds = ["ana.guard", "ben.medic"];
+    private static readonly string[] LibraryIds = ["ana.guard", "ben.medic"];
 
     /// <summary>data/re2/pld0/ID/PL00.PLD and face.png, data/voice/ID/*.ogg and data/hurt/ID/0-3.ogg
     /// for each library character.</summary>

@@ -1,6 +1,5 @@
 // Stand-in for the game's install folder: the rooms part. Writes RDX_LNK.AFS, every room of
 // RoomTable, each the small room the built-in map (rdt.json) describes.
-using System.Numerics;
 using Rentador.Formats;
 using Rentador.Formats.Models;
 using Rentador.Formats.Rdx;
@@ -152,40 +151,22 @@ public static class StandInRooms
 
     private static RdxBoundary Wall(float x, float z, float w, float d) => new(1, 0, new(x, 0, z), new(w, 0, d));
 
-    /// <summary>A model page of one textured chunk model; NPCs (types 91 up) get a 27-object skeleton.</summary>
+    /// <summary>A model page of one textured chunk model; NPCs (types 91 up) get the characters part's look model.</summary>
     private static byte[] EnemyModel(int type)
     {
+        if (type >= 91) return StandInCharacters.LookModel(type).Model;
         var model = new NjModel { Textures = [$"enemy{type:D2}"] };
-        if (type < 91)
-            model.Objects.Add(new NjObject { Position = new(0, type, 0) });
-        else
-        {
-            // Parent and offset of each object: pelvis 1, neck 4, arms 12-14 and 16-18, legs 19-21 and 23-25.
-            (int Parent, Vector3 At)[] bones =
-            [
-                (-1, new(0, 0, 0)), (0, new(0, 90, 0)), (1, new(0, 10, 0)), (2, new(0, 20, 0)), (3, new(0, 30, 0)), (4, new(0, 10, 0)),
-                (5, new(0, 5, 0)), (5, new(3, 5, 0)), (5, new(-3, 5, 0)), (5, new(0, 5, 3)), (5, new(0, 5, -3)), (3, new(0, 25, -5)),
-                (3, new(-15, 25, 0)), (12, new(-25, 0, 0)), (13, new(-25, 0, 0)), (14, new(-5, 0, 0)),
-                (3, new(15, 25, 0)), (16, new(25, 0, 0)), (17, new(25, 0, 0)),
-                (1, new(-10, -5, 0)), (19, new(0, -40, 0)), (20, new(0, -40, 0)), (21, new(0, -5, 5)),
-                (1, new(10, -5, 0)), (23, new(0, -40, 0)), (24, new(0, -40, 0)), (25, new(0, -5, 5)),
-            ];
-            for (var i = 0; i < bones.Length; i++)
-            {
-                var children = Enumerable.Range(0, bones.Length).Where(c => bones[c].Parent == i).ToList();
-                var next = Enumerable.Range(i + 1, bones.Length - i - 1).FirstOrDefault(s => bones[s].Parent == bones[i].Parent, -1);
-                model.Objects.Add(new NjObject { Position = bones[i].At, Child = children.FirstOrDefault(-1), Sibling = next });
-            }
-        }
+        model.Objects.Add(new NjObject { Position = new(0, type, 0) });
         var page = new ModelPage();
         page.Blocks.Add(ModelPageBlock.FromModel(model));
         return page.ToBytes();
     }
 
-    /// <summary>A texture group of one picture: 256x256 8-bit (the garment) for NPCs, 16x16 for enemies.</summary>
+    /// <summary>A texture group of one picture: the look model's garment for NPCs, 16x16 for enemies.</summary>
     private static byte[] Texture(int type)
     {
-        var size = type >= 91 ? 256 : 16;
+        if (type >= 91) return StandInCharacters.LookModel(type).Textures;
+        var size = 16;
         var picture = Tim2Picture.Create(new Tim2Picture(), (uint)type, size, size, Enumerable.Repeat((byte)type, size * size).ToArray(), [0x80000000u | (uint)type * 0x010203]);
         return TextureEntry.FromPictures([picture]).ToBytes();
     }
