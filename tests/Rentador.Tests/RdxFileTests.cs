@@ -19,7 +19,7 @@ public class RdxFileTests
         var builder = new RdxFile.Builder
         {
             Items = [new RdxItem { ItemId = 0x123, Position = new(1, 2, 3) }, new RdxItem { ItemId = 8 }],
-            Aots = [new RdxAot { Unk00 = 1, Kind = 0, Stage = 1, Room = 2, Prm2 = 3 }, new RdxAot { Kind = 4, Prm0 = 1 }],
+            Aots = [new RdxAot { Unk00 = 1, Kind = 0, Prm0 = 1, Prm1 = 2, Prm2 = 3 }, new RdxAot { Kind = 4, Prm0 = 1 }],
             Enemies = [new RdxEnemy { Header = 1, Type = 20, Variant = 0x0102, Index = 0, Position = new(4, 5, 6), Rotation = new(0, 90, 0) }],
             Players = [new RdxPlayer(new(7, 8, 9), 1024)],
             Models = RdxPageList.FromPages(0, pages, 64),

@@ -10,7 +10,7 @@ public class ScriptTests
     // set cut short by the procedure's end.
     private static readonly RdxFile Room = new RdxFile.Builder
     {
-        Aots = [new RdxAot { Kind = 0, Stage = 1, Room = 2, Prm2 = 3 }, new RdxAot { Kind = 4, Prm0 = 1 }],
+        Aots = [new RdxAot { Kind = 0, Prm0 = 1, Prm1 = 2, Prm2 = 3 }, new RdxAot { Kind = 4, Prm0 = 1 }],
         Script = RdxScript.FromProcedures([
             new byte[] { 0x05, 7, 1, 0, 0, 1, 0xF4, 0xF4, 0x11, 8, 0x00, 0x51, 3 },
             new byte[] { 0x01, 16, 0x04, 0x0A, 0x17, 0, 5, 0, 0x25, 5, 0, 0, 2, 0x10, 1, 0, 0, 0x03, 0x05, 3 },

@@ -84,9 +84,9 @@ public record struct RdxAot
     public RdxVectorF Size { get; set; }
 
     /// <summary>A door's target stage (Prm0).</summary>
-    public byte Stage { readonly get => Prm0; set => Prm0 = value; }
+    public readonly byte Stage => Prm0;
     /// <summary>A door's target room (Prm1).</summary>
-    public byte Room { readonly get => Prm1; set => Prm1 = value; }
+    public readonly byte Room => Prm1;
 }
 
 /// <summary>Where the player stands on entering (16 bytes); one row per entrance.</summary>
