@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using Rentador.Formats.Rdx;
 
 namespace Rentador.Formats.Script;
@@ -13,8 +14,8 @@ public static class CvScriptReader
     {
         var script = file.Script;
         var opcodes = new List<CvOpcode>();
-        // The procedures lie back to back after the count and the count + 1 offsets (RdxScript).
-        var start = file.ScriptOffset + 4 + (script.Count + 1) * 4;
+        // The procedures lie back to back from the first offset of the script's table (RdxScript).
+        var start = file.ScriptOffset + (script.Count == 0 ? 0 : BinaryPrimitives.ReadInt32LittleEndian(script.Data.Span[4..]));
         for (var p = 0; p < script.Count; p++)
         {
             var procedure = script[p];
