@@ -204,6 +204,8 @@ public static class Generator
             // Chris draws.
             if (!string.IsNullOrWhiteSpace(picked)) { looks[player] = picked.Trim().ToLowerInvariant(); continue; }
             var choices = library.Characters.Select(c => c.Id).Where(id => !looks.ContainsValue(id)).ToList();
+            // With every look taken, the player keeps their own.
+            if (choices.Count == 0) continue;
             looks[player] = choices[rng.Next(choices.Count)];
         }
         return looks;

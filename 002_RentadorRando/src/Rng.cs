@@ -73,7 +73,7 @@ public sealed class Rng
         if (max <= 0) throw new System.ArgumentOutOfRangeException(nameof(max));
         uint limit = unchecked((uint)max);
         // Rejection sampling: discard the small biased tail.
-        uint threshold = unchecked((uint)(-(long)limit % limit));
+        uint threshold = unchecked((0u - limit) % limit);
         uint r;
         do { r = NextUInt(); } while (r < threshold);
         return unchecked((int)(r % limit));

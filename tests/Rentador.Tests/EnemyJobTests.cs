@@ -48,6 +48,10 @@ public sealed class EnemyJobTests : IDisposable
         Assert.Null(EnemyBank(StandInGame.GameDir, 1, "2020"));
         var bank = EnemyBank(mod, 1, "2020")!;
         Assert.Contains(new[] { "1020", "2000", "3000", "9010" }, d => StandInSounds.EnemyBank(Id(d)).SequenceEqual(bank));
+
+        // A map key that is no room id is passed over.
+        var data = StandInGame.DataWith(m => m.Rooms["1G00"] = new());
+        Assert.NotEmpty(new EnemyRandomizer(data, StandInGame.Rooms, new RandoSettings { RandomEnemies = true }, Rng.For(1, "enemies")).Apply(new(data, StandInGame.Rooms)));
     }
 
     [Fact]
@@ -71,6 +75,8 @@ public sealed class EnemyJobTests : IDisposable
 
         // Type 1 version 16 keys the same texture slot as type 2 version 0.
         Assert.Throws<RdxEnemyRewriter.ConflictException>(() => RdxEnemyRewriter.Rebuild(room, [new(0, hound), new(1, zombie with { ModelVersion = 16 })]));
+        // Floors count from slot two; a place below slot two's height is on floor zero.
+        Assert.Equal(0, RdxEnemyRewriter.FloorOf([1, 0, 5, .. new float[29]], 3));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text.Json;
 using Rentador.Formats;
 using Rentador.Formats.Rdx;
@@ -21,12 +20,14 @@ public sealed class ItemJobTests : IDisposable
     private string Settings(string json) { var path = Path.Combine(_dir, "settings.json"); File.WriteAllText(path, json); return path; }
 
     /// <summary>A game folder holding only RDX_LNK.AFS: the stand-in's rooms with <paramref name="key"/>'s item slot 0 set to <paramref name="type"/>.</summary>
-    private string GameWithSlot(string key, int type)
+    private string GameWithSlot(string key, int type) => GameWith(key, room => room.WithRecord(RdxTable.Items, 0, room.Items[0] with { ItemId = type }));
+
+    /// <summary>A game folder holding only RDX_LNK.AFS: the stand-in's rooms with <paramref name="key"/> changed by <paramref name="edit"/>.</summary>
+    private string GameWith(string key, Func<RdxFile, RdxFile> edit)
     {
-        var room = Rooms.ReadRoom(Id(key));
-        room = room.WithRecord(RdxTable.Items, 0, room.Items[0] with { ItemId = type });
+        var room = edit(Rooms.ReadRoom(Id(key)));
         using var afs = AfsArchive.Open(Path.Combine(StandInGame.GameDir, "RDX_LNK.AFS"));
-        var game = Directory.CreateDirectory(Path.Combine(_dir, "game")).FullName;
+        var game = Directory.CreateDirectory(Path.Combine(_dir, "game" + key)).FullName;
         AfsWriter.Write(afs, new Dictionary<int, byte[]> { [RoomTable.IndexOf(Id(key))] = Prs.Compress(room.Data.Span) }, Path.Combine(game, "RDX_LNK.AFS"));
         return game;
     }
@@ -96,6 +97,18 @@ public sealed class ItemJobTests : IDisposable
                 Assert.True(Playthrough.Check(graph, placed).Completed, $"seed {seed}");
                 Assert.Null(Playthrough.FindTrap(graph, placed));
             }
+
+        // A room that needs a key is not entered without it, so the key never lies inside.
+        var locked = StandInGame.DataWith(m => m.Rooms["1030"].Requires = [61]);
+        for (var seed = 0; seed < 10; seed++)
+        {
+            var s = new RandoSettings { Seed = seed };
+            var placed = new ItemPlacer(ItemGraph.Build(locked, s), locked.Items, s, Rng.For(seed, "items"), [8], StoryFlags.Rule(Rooms, locked, s)).Place();
+            Assert.DoesNotContain(placed.ByGlobalId.Values, a => a.Type == 61 && a.Location.Rooms.Any(r => r.Key == "1030"));
+        }
+        // Without a door plan the end is the entry of this door setting; an untagged one serves both.
+        var untagged = StandInGame.DataWith(m => m.BeginEndRooms = [new() { Start = "1000", End = "9030" }]);
+        Assert.Equal("9030", ItemGraph.Build(untagged, new RandoSettings()).End.Key);
     }
 
     [Fact]
@@ -166,10 +179,17 @@ public sealed class ItemJobTests : IDisposable
         Assert.Equal("item 1 (global 1) Handgun Bullets: trigger area 1 picks up slot 0 Shotgun", Assert.Single(wrong.Errors).Message);
 
         // The map with a room the archive does not have.
-        var map = JsonSerializer.Deserialize<RoomMap>(RandoData.ReadResourceText("data/recv/rdt.json"), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
-        map.Rooms["1130"] = new MapRoom();
-        var data = (RandoData)typeof(RandoData).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0].Invoke([map, Data.EnemyPositions, Data.Items, Data.Enemies, Data.Music, Data.Npcs]);
+        var data = StandInGame.DataWith(m => m.Rooms["1130"] = new MapRoom());
         var missing = Assert.Single(new DataValidator(data, Rooms).Validate().Errors);
         Assert.Equal(("1130", "room does not exist in RDX_LNK.AFS"), (missing.Room, missing.Message));
+
+        // 1010's door to 1020 comes in at entrance 2 in the game, where the map says 1.
+        var moved = new DataValidator(Data, new RoomArchive(Path.Combine(GameWith("1010", room =>
+        {
+            var door = Array.FindIndex(room.Aots.ToArray(), a => a.Kind == 0 && a.Prm0 == 1 && a.Prm1 == 2);
+            return room.WithRecord(RdxTable.Aots, door, room.Aots[door] with { Prm2 = 2 });
+        }), "RDX_LNK.AFS"))).Validate();
+        var entrance = Assert.Single(moved.Warnings);
+        Assert.Equal(("1010", "door 0 -> 1020: arrives at entrance 1, but doors from 1010 come in at 2"), (entrance.Room, entrance.Message));
     }
 }

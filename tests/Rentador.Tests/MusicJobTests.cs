@@ -110,5 +110,6 @@ public sealed class MusicJobTests : IDisposable
         Assert.InRange(Level(MusicWriter.Convert(rain, 3000)), 2950, 3050);
         var loud = Adx.Decode(MusicWriter.Convert(rain, 30000)).Channels;
         Assert.InRange(MusicLibrary.Level(loud).peak, 30000, 32767);
+        Assert.Equal(32768, MusicLibrary.Level([[short.MinValue, 5]]).peak);
     }
 }

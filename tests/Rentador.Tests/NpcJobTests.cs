@@ -54,6 +54,10 @@ public sealed class NpcJobTests : IDisposable
         Assert.Contains("NPCs: Warden as Doctor, Doctor as Warden", spoiler);
         Assert.Contains("Claire and Chris: unchanged", spoiler);
         Assert.All(new[] { "SYSTEM.AFS", "STATUS1.AFS", "SOUND1.AFS" }, f => Assert.False(File.Exists(Path.Combine(mod, f))));
+
+        // A library of one character: Claire takes it and Chris keeps his own look.
+        var library = CharacterLibrary.Open(StandInGame.LibraryDir)!;
+        Assert.Equal(["Claire"], Generator.PlayerLooks(new RandoSettings(), new CharacterLibrary { Directory = library.Directory, Characters = [library.Characters[0]] }).Keys);
     }
 
     [Fact]

@@ -47,6 +47,13 @@ public class RdxFileTests
 
         var again = file.ToBuilder().ToFile();
         Assert.Equal(file.Data.ToArray(), again.Data.ToArray());
+
+        // Emptied sections move with the rest: models, motions and the script share one offset.
+        var emptied = file.ToBuilder();
+        (emptied.Models, emptied.Motions, emptied.Textures) = (default, default, default);
+        var bare = emptied.ToFile();
+        Assert.True(bare.Models.Data.IsEmpty && bare.Motions.Data.IsEmpty && bare.Textures.Data.IsEmpty);
+        Assert.Equal(procedures.Select(p => p.ToArray()), Enumerable.Range(0, 2).Select(i => bare.Script[i].ToArray()));
     }
 
     [Fact]

@@ -1,4 +1,7 @@
+using System.Reflection;
+using System.Text.Json;
 using Rentador.Formats;
+using Rentador.Rando.Data;
 using Rentador.Stubs;
 
 namespace Rentador.Tests;
@@ -26,4 +29,13 @@ public static class StandInGame
 
     /// <summary>The stand-in's rooms, read through the game folder; one archive shared by the tests.</summary>
     public static RoomArchive Rooms => Archive.Value;
+
+    /// <summary>The built-in data with its room map changed by <paramref name="edit"/>.</summary>
+    public static RandoData DataWith(Action<RoomMap> edit)
+    {
+        var data = RandoData.Load();
+        var map = JsonSerializer.Deserialize<RoomMap>(RandoData.ReadResourceText("data/recv/rdt.json"), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+        edit(map);
+        return (RandoData)typeof(RandoData).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance)[0].Invoke([map, data.EnemyPositions, data.Items, data.Enemies, data.Music, data.Npcs]);
+    }
 }

@@ -296,8 +296,8 @@ public sealed class NjModel
         ms.Position = end;
         if (EndPadding is { } pad)
         {
-            // This padding counts from the stream start, header included.
-            Pad(bw, 4);
+            // This padding counts from the body start, as Read measures it.
+            while (Rel() % 4 != 0) bw.Write((byte)0);
             bw.Write(new byte[pad]);
         }
         else

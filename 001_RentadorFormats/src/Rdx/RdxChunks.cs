@@ -25,6 +25,7 @@ internal sealed class RdxChunks(ReadOnlyMemory<byte> data)
         // bytes, so the last registered kind owns the span.
         if (i < _chunks.Count && _chunks[i].Offset == offset)
         {
+            while (i + 1 < _chunks.Count && _chunks[i + 1].Offset == offset) i++;
             int length = _chunks[i].Length;
             _chunks[i] = _chunks[i] with { Length = 0 };
             _chunks.Insert(i + 1, new Chunk(kind, offset, length));

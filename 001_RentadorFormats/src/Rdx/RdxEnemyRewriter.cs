@@ -216,7 +216,7 @@ public static class RdxEnemyRewriter
         // below floors[2] and every other slot is zero, best stays 2 and the floor is 0.
         var best = 2;
         // Slot 31 is never checked.
-        for (var i = 0; i < 31; i++)
+        for (var i = 2; i < 31; i++)
         {
             if ((floors[i] != 0f && y >= floors[i]) || (i == 2 && y >= floors[i])) best = i;
         }

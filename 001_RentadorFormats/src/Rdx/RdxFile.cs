@@ -269,32 +269,34 @@ public sealed class RdxFile
 
             // Models and motions start on 64-byte boundaries, the script on 16, textures on 4.
             // Page and texture lists are rebased to their new start; the script is written
-            // unchanged.
+            // unchanged. An empty section points where it would start, so it reads back empty.
             Extensions.Align(writer, 64);
+            header.ModelOffset = (int)ms.Position;
             if (Models.Data.Length != 0)
             {
-                header.ModelOffset = (int)ms.Position;
                 writer.Write(Models.WithNewBaseOffset(header.ModelOffset).Data.Span);
             }
             Extensions.Align(writer, 64);
+            header.MotionOffset = (int)ms.Position;
             if (Motions.Data.Length != 0)
             {
-                header.MotionOffset = (int)ms.Position;
                 writer.Write(Motions.WithNewBaseOffset(header.MotionOffset).Data.Span);
             }
             Extensions.Align(writer, 16);
+            header.ScriptOffset = (int)ms.Position;
             if (Script.Data.Length != 0)
             {
-                header.ScriptOffset = (int)ms.Position;
                 writer.Write(Script.Data.Span);
             }
             Extensions.Align(writer, 4);
+            header.TextureOffset = (int)ms.Position;
             if (Textures.Data.Length != 0)
             {
-                header.TextureOffset = (int)ms.Position;
                 writer.Write(Textures.WithNewBaseOffset(header.TextureOffset).Data.Span);
             }
             writer.Flush();
+            // Empty sections at the end leave the position past the data; the padding is kept.
+            ms.SetLength(ms.Position);
 
             // Offsets go in last, because only now are all positions known. TableOffset is forced
             // to 128 so the constructor accepts the result.

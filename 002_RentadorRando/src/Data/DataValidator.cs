@@ -263,10 +263,10 @@ public sealed class DataValidator
 
             if (door.EntranceId is { } at2 && door.Target is not null && RoomTable.Contains(target))
             {
-                var back = BackDoorEntrances(target, roomId);
-                // An empty set gives no warning, because the target may have no door back here.
+                var back = BackDoorEntrances(roomId, target);
+                // An empty set gives no warning, because the room's own doors may not lead there.
                 if (back.Count > 0 && !back.Contains(at2))
-                    Warn($"{label}: arrives at entrance {at2}, but doors from {door.Target} come in" +
+                    Warn($"{label}: arrives at entrance {at2}, but doors from {key} come in" +
                         $" at {string.Join("/", back)}");
             }
         }
@@ -513,7 +513,7 @@ public sealed class DataValidator
     {
         // The resource is parsed again apart from RandoData, so comments and trailing commas must
         // be allowed here too. A missing "rooms" key makes GetProperty throw.
-        var root = JsonDocument.Parse(RandoData.ReadResourceText("data/recv/rdt.json"),
+        using var root = JsonDocument.Parse(RandoData.ReadResourceText("data/recv/rdt.json"),
             new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true });
         var unknown = new SortedSet<string>(StringComparer.Ordinal);
         foreach (var r in root.RootElement.GetProperty("rooms").EnumerateObject())

@@ -81,7 +81,7 @@ public sealed class EnemyRandomizer
             MapRoomEnemies? spec = original.Enemies?.FirstOrDefault(s => s.DoorRando is not bool paired || paired == _settings.RandomDoors);
             if (spec?.Restricted == true) continue;
 
-            RoomId id = RoomId.ParseBioRand(key);
+            if (!RoomId.TryParseBioRand(key, out RoomId id)) continue;
             if (!RoomTable.Contains(id)) continue;
             RdxFile room = parsed[key];
             RdxEnemyLayout layout = RdxEnemyLayout.Read(room);

@@ -12,9 +12,10 @@ public static class EnemySounds
     {
         List<RoomId> modified = [];
         // Both discs are opened first because a room's source bank may come from either disc.
-        SoundPacks[] discs = [.. new[] { 1, 2 }.Select(d => SoundPacks.Open(data, d))];
+        List<SoundPacks> discs = [];
         try
         {
+            foreach (int d in new[] { 1, 2 }) discs.Add(SoundPacks.Open(data, d));
             foreach (SoundPacks disc in discs)
             {
                 Dictionary<int, byte[]> modifiedEntries = [];

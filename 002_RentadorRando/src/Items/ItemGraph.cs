@@ -99,7 +99,7 @@ public sealed partial class ItemGraph
         // Throws if no entry passes Gate.
         MapStartEnd start = map.BeginEndRooms.First(x => Gate(x.DoorRando) == null);
         string end = doors?.EndRoom
-            ?? map.BeginEndRooms.First(x => x.DoorRando == settings.IncludeChris).End;
+            ?? start.End;
         return new ItemGraph
         {
             Start = rooms[doors?.StartRoom ?? start.Start],

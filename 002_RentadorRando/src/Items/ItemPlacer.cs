@@ -248,14 +248,14 @@ public sealed class ItemPlacer(ItemGraph graph, ItemCatalog items, RandoSettings
                 RoomNode node = stack.Pop();
                 if (visitedPass.Add(node))
                 {
-                    _visited.Add(node);
-
                     if (node.Requires.Any(k => !_have.Contains(k)))
                     {
                         // Missing can hold the same requirement more than once, which makes that
-                        // requirement more likely to be picked.
+                        // requirement more likely to be picked. The room is not entered yet.
                         res.Missing.Add(new Requirement(node.Requires, IsDoor: false));
+                        continue;
                     }
+                    _visited.Add(node);
                     foreach (ItemSpot spot in node.Items)
                     {
                         if (spot.RequiresRoom.All(_visited.Contains))

@@ -203,7 +203,7 @@ public sealed class MusicLibrary
             foreach (var s in channel)
             {
                 sum += (double)s * s;
-                peak = Math.Max(peak, Math.Abs(s));
+                peak = Math.Max(peak, Math.Abs((int)s));
             }
             n += channel.Length;
         }
