@@ -19,19 +19,19 @@ public sealed class Md1
         // Descriptors pair up; an odd last one is skipped, and a count below 2 yields no parts.
         for (int pair = 0; pair + 1 < count; pair += 2)
         {
-            var dmr = Descriptor(body, pair);
+            var triangles = Descriptor(body, pair);
             // The odd descriptor holds quads; its own vertex and normal fields are never read, so
             // quad indices use the even descriptor's tables.
-            var dmb = Descriptor(body, pair + 1);
-            var vertices = Vectors(body, dmr.Vertices, dmr.VertexCount);
-            var normals = Vectors(body, dmr.Normals, dmr.NormalCount);
+            var quads = Descriptor(body, pair + 1);
+            var vertices = Vectors(body, triangles.Vertices, triangles.VertexCount);
+            var normals = Vectors(body, triangles.Normals, triangles.NormalCount);
             var polygons = new List<Md1Polygon>();
-            for (int i = 0; i < dmr.Count; i++)
+            for (int i = 0; i < triangles.Count; i++)
             {
                 // Each 4-byte slot is a normal index then a vertex index; these offsets are not
                 // prechecked, so short data throws when slicing.
-                var prim = body[(dmr.Primitives + i * 12)..];
-                var tex = body[(dmr.Textures + i * 12)..];
+                var prim = body[(triangles.Primitives + i * 12)..];
+                var tex = body[(triangles.Textures + i * 12)..];
                 polygons.Add(new Md1Polygon(
                     [U16(prim, 2), U16(prim, 6), U16(prim, 10)],
                     [U16(prim, 0), U16(prim, 4), U16(prim, 8)],
@@ -39,10 +39,10 @@ public sealed class Md1
                     U16(tex, 6) & 0xF,
                     U16(tex, 2)));
             }
-            for (int i = 0; i < dmb.Count; i++)
+            for (int i = 0; i < quads.Count; i++)
             {
-                var prim = body[(dmb.Primitives + i * 16)..];
-                var tex = body[(dmb.Textures + i * 16)..];
+                var prim = body[(quads.Primitives + i * 16)..];
+                var tex = body[(quads.Textures + i * 16)..];
                 polygons.Add(new Md1Polygon(
                     [U16(prim, 2), U16(prim, 6), U16(prim, 10), U16(prim, 14)],
                     [U16(prim, 0), U16(prim, 4), U16(prim, 8), U16(prim, 12)],

@@ -97,12 +97,12 @@ public sealed class NjModel
         {
             var at = objOffset + i * ObjectSize;
             var obj = body[at..];
-            var model3 = I32(obj, 4);
+            var modelOffset = I32(obj, 4);
             NjChunkModel? mesh = null;
             // Objects that point at the same record share one instance. ToBytes relies on this to
             // write that record once.
-            if (model3 != -1 && !meshes.TryGetValue(model3, out mesh))
-                meshes[model3] = mesh = ReadChunkModel(body, model3, ref end);
+            if (modelOffset != -1 && !meshes.TryGetValue(modelOffset, out mesh))
+                meshes[modelOffset] = mesh = ReadChunkModel(body, modelOffset, ref end);
             model.Objects.Add(new NjObject
             {
                 EvalFlags = BinaryPrimitives.ReadUInt32LittleEndian(obj),
@@ -282,9 +282,9 @@ public sealed class NjModel
             // Every non-null model was added to mapped by the loop above.
             bw.Write(obj.Model == null ? -1 : mapped[obj.Model]);
             WriteVector(bw, obj.Position);
-            bw.Write(obj.Angle.Item1);
-            bw.Write(obj.Angle.Item2);
-            bw.Write(obj.Angle.Item3);
+            bw.Write(obj.Angle.X);
+            bw.Write(obj.Angle.Y);
+            bw.Write(obj.Angle.Z);
             WriteVector(bw, obj.Scale);
             bw.Write(obj.Child == -1 ? -1 : objOffset + obj.Child * ObjectSize);
             bw.Write(obj.Sibling == -1 ? -1 : objOffset + obj.Sibling * ObjectSize);

@@ -23,21 +23,21 @@ public sealed record NjStrip(bool Flipped, IReadOnlyList<NjStripVertex> Vertices
         bool uv = chunk.Type != NjPolyChunk.StripType;
         Span<byte> s = chunk.Body;
 
-        ushort id = BinaryPrimitives.ReadUInt16LittleEndian(s);
+        ushort header = BinaryPrimitives.ReadUInt16LittleEndian(s);
         // Header 0x8003 means three strips, where every vertex from the third on is followed by
         // two extra words (4 bytes).
-        int count = id & 0x3FFF;
-        int userWords = id >> 14;
+        int count = header & 0x3FFF;
+        int userWords = header >> 14;
         int offset = 2;
 
         List<NjStrip> strips = new(count);
         for (int k = 0; k < count; k++)
         {
-            short raw = BinaryPrimitives.ReadInt16LittleEndian(s[offset..]);
+            short length = BinaryPrimitives.ReadInt16LittleEndian(s[offset..]);
             offset += 2;
 
-            List<NjStripVertex> vertices = new(Math.Abs(raw));
-            for (int n = 0; n < Math.Abs(raw); n++)
+            List<NjStripVertex> vertices = new(Math.Abs(length));
+            for (int n = 0; n < Math.Abs(length); n++)
             {
                 ushort index = BinaryPrimitives.ReadUInt16LittleEndian(s[offset..]);
                 offset += 2;
@@ -57,7 +57,7 @@ public sealed record NjStrip(bool Flipped, IReadOnlyList<NjStripVertex> Vertices
                 vertices.Add(new NjStripVertex(index, u, v, user));
             }
 
-            strips.Add(new NjStrip(raw < 0, vertices));
+            strips.Add(new NjStrip(length < 0, vertices));
         }
 
         return strips;

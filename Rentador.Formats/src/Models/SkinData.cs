@@ -63,7 +63,7 @@ public sealed class SkinData
         foreach (var obj in model.TreeOrder())
         {
             // Skinned objects use up no words, so they do not shift the stream.
-            if ((model.Objects[obj].EvalFlags & 0x2000_0000u) != 0) continue;
+            if ((model.Objects[obj].EvalFlags & NjObject.EvalNoSkin) != 0) continue;
             // Once the words run out, the remaining objects get no entry.
             if (p >= Words.Length) break;
 

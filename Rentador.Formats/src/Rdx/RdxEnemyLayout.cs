@@ -44,13 +44,13 @@ public sealed class RdxEnemyLayout
 
         // A textured first page owns group 0, so enemy groups start at 1. RoomTextures is that 0
         // or 1.
-        int page = model.Length > 0 && ModelHasTextures(model[0].Span, 0) ? 1 : 0;
-        int groupOffset = page;
+        int roomTextures = model.Length > 0 && ModelHasTextures(model[0].Span, 0) ? 1 : 0;
+        int groupOffset = roomTextures;
 
         HashSet<int> registered = [];
         List<RdxEnemyAssets> assets = [];
         // Enemy model pages start after page 0, but motions start at 0.
-        int roomModelPage = 1, roomMotion = 0;
+        int modelPage = 1, motionEntry = 0;
 
         for (int i = 0; i < enemies.Length; i++)
         {
@@ -63,10 +63,10 @@ public sealed class RdxEnemyLayout
 
             // A missing page still advances the counter, so the pages for objects and items stay
             // aligned.
-            ReadOnlyMemory<byte> enemyModel = roomModelPage < model.Length ? model[roomModelPage] : default;
-            roomModelPage++;
-            ReadOnlyMemory<byte> enemyMotion = roomMotion < motion.Length ? motion[roomMotion] : default;
-            roomMotion++;
+            ReadOnlyMemory<byte> enemyModel = modelPage < model.Length ? model[modelPage] : default;
+            modelPage++;
+            ReadOnlyMemory<byte> enemyMotion = motionEntry < motion.Length ? motion[motionEntry] : default;
+            motionEntry++;
 
             List<int> ids = [];
             // Counts only textured chunks, so the key's chunk is an ordinal among them.
@@ -85,8 +85,8 @@ public sealed class RdxEnemyLayout
         }
 
         // Minus one because counting began at page 1.
-        int roomModelPages = roomModelPage - 1;
-        int roomTextures = groupOffset - page;
+        int enemyModelPages = modelPage - 1;
+        int enemyTextures = groupOffset - roomTextures;
 
         int otherTextures = 0;
         ReadOnlySpan<RdxObject> objects = file.Objects;
@@ -96,26 +96,26 @@ public sealed class RdxEnemyLayout
         {
             // A page is used up even when it has no textures or its Flags1 low word was already
             // counted.
-            if (roomModelPage < model.Length && ObjectHasTextures(model[roomModelPage].Span)
+            if (modelPage < model.Length && ObjectHasTextures(model[modelPage].Span)
                 && knownObjects.Add(objects[o].Flags1 & 0xffff))
                 otherTextures++;
-            roomModelPage++;
+            modelPage++;
         }
 
-        int itemsStart = page + roomTextures + otherTextures;
+        int itemsStart = roomTextures + enemyTextures + otherTextures;
 
         ReadOnlySpan<RdxItem> items = file.Items;
         HashSet<int> knownItems = [];
         List<(int Page, bool HasTextures)> itemModels = [];
         for (int i = 0; i < items.Length; i++)
         {
-            bool had = roomModelPage < model.Length && ModelHasTextures(model[roomModelPage].Span, 0);
-            itemModels.Add((roomModelPage, had));
-            if (had && knownItems.Add((int)items[i].ItemId)) otherTextures++;
-            roomModelPage++;
+            bool hasTextures = modelPage < model.Length && ModelHasTextures(model[modelPage].Span, 0);
+            itemModels.Add((modelPage, hasTextures));
+            if (hasTextures && knownItems.Add(items[i].ItemId)) otherTextures++;
+            modelPage++;
         }
         // Only the groups added by the item loop.
-        int itemTextures = page + roomTextures + otherTextures - itemsStart;
+        int itemTextures = roomTextures + enemyTextures + otherTextures - itemsStart;
 
         HashSet<int> knownEffects = [];
         foreach (RdxEffect effect in file.Effects)
@@ -131,9 +131,9 @@ public sealed class RdxEnemyLayout
             ModelPages = model,
             MotionEntries = motion,
             TextureGroups = textures,
-            EnemyModelPages = roomModelPages,
-            RoomTextures = page,
-            EnemyTextures = roomTextures,
+            EnemyModelPages = enemyModelPages,
+            RoomTextures = roomTextures,
+            EnemyTextures = enemyTextures,
             OtherTextures = otherTextures,
             ItemTextureStart = itemsStart,
             ItemTextures = itemTextures,
@@ -151,26 +151,26 @@ public sealed class RdxEnemyLayout
     public static IEnumerable<bool> ModelChunks(ReadOnlySpan<byte> page)
     {
         // Results are gathered in full during the call, so nothing reads the span afterwards.
-        var sizes = new List<bool>();
+        var textured = new List<bool>();
         int at = 0;
         // Each entry is a 4-byte little-endian size and then its payload. 0xFFFFFFFF ends the
         // page, and size 0 is skipped.
         while (at + 4 <= page.Length)
         {
-            uint size = BinaryPrimitives.ReadUInt32LittleEndian(page[at..^0]);
+            uint size = BinaryPrimitives.ReadUInt32LittleEndian(page[at..]);
             if (size == uint.MaxValue) break;
             at += 4;
             if (size == 0) continue;
 
             // A payload too short to hold a magic counts as a model.
-            bool isTmd = at + 4 > page.Length
-                || BinaryPrimitives.ReadUInt32LittleEndian(page[at..^0]) is not (MaskMagic or SkinMagic);
-            if (isTmd) sizes.Add(ModelHasTextures(page, at));
+            bool isModel = at + 4 > page.Length
+                || BinaryPrimitives.ReadUInt32LittleEndian(page[at..]) is not (MaskMagic or SkinMagic);
+            if (isModel) textured.Add(ModelHasTextures(page, at));
             // A size past the page end stops the walk after the chunk is recorded.
             if (size > (uint)(page.Length - at)) break;
             at += (int)size;
         }
-        return sizes;
+        return textured;
     }
 
     // Objects are either a bare model or a model behind a size.

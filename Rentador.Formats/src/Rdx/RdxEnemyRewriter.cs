@@ -97,7 +97,7 @@ public static class RdxEnemyRewriter
         ReadOnlyMemory<byte>[] motions = slots.Select(s => s.From is { } i ? old[i].Motion : default).ToArray();
         // The touched kinds are every donor's kind, the kind each donor replaced, and the kind of
         // every old enemy whose Index is not among the kept ones.
-        var foreign = new HashSet<int>(slots.Where(s => s.Donor is { })
+        var touched = new HashSet<int>(slots.Where(s => s.Donor is { })
             .SelectMany(s => s.From is { } i
                 ? new[] { old[i].Type, s.Donor!.Type }
                 : new[] { s.Donor!.Type })
@@ -105,8 +105,8 @@ public static class RdxEnemyRewriter
         for (int i = 0; i < entries.Count; i++)
         {
             // An enemy whose kind, now or before, was touched.
-            if (foreign.Contains(entries[i].Type) ||
-                (slots[i].From is { } j && foreign.Contains(old[j].Type)))
+            if (touched.Contains(entries[i].Type) ||
+                (slots[i].From is { } j && touched.Contains(old[j].Type)))
             {
                 // Cleared so that each touched kind ends up with one motion block only, placed at
                 // its first enemy below.
@@ -114,7 +114,7 @@ public static class RdxEnemyRewriter
             }
         }
 
-        foreach (int type in foreign)
+        foreach (int type in touched)
         {
             // The room's own motion for the kind wins over a donor's. If neither exists, the block
             // stays empty.
@@ -128,14 +128,14 @@ public static class RdxEnemyRewriter
         }
 
         // The motion entries after the enemies' own stay as they are.
-        List<ReadOnlyMemory<byte>> menus = layout.MotionEntries.Skip(old.Count).ToList();
+        List<ReadOnlyMemory<byte>> laterMotions = layout.MotionEntries.Skip(old.Count).ToList();
         // A room with no enemies and nothing after them gets three empty entries.
-        if (old.Count == 0 && menus.Count == 0) menus.AddRange(new ReadOnlyMemory<byte>[3]);
+        if (old.Count == 0 && laterMotions.Count == 0) laterMotions.AddRange(new ReadOnlyMemory<byte>[3]);
 
         // The textures the room's enemies have now, by kind, model version and
         // chunk, taken in order after the room's own.
         var textureBy = new Dictionary<int, ReadOnlyMemory<byte>>();
-        int nextRoom = layout.RoomTextures;
+        int nextGroup = layout.RoomTextures;
         var filled = new HashSet<int>();
         // Each key gets one group, taken in order after the room's own textures. This walk has to
         // visit enemies and chunks in the same order the room stored them. Enemies sharing a key
@@ -148,12 +148,12 @@ public static class RdxEnemyRewriter
                 if (!present) continue;
                 ordinal++;
                 int key = RdxEnemyLayout.TextureKey(enemy.Type, enemy.ModelVersion, ordinal);
-                if (filled.Add(key)) textureBy[key] = layout.TextureGroups[nextRoom++];
+                if (filled.Add(key)) textureBy[key] = layout.TextureGroups[nextGroup++];
             }
         }
 
         var textures = layout.TextureGroups.Take(layout.RoomTextures).ToList();
-        var used = new Dictionary<int, (int, int, int)>();
+        var used = new Dictionary<int, (int Type, int Version, int Ordinal)>();
         for (var i = 0; i < entries.Count; i++)
         {
             int type = entries[i].Type;
@@ -167,12 +167,12 @@ public static class RdxEnemyRewriter
                 int key = RdxEnemyLayout.TextureKey(type, version, ordinal);
                 // A key seen again for the same kind, version and chunk reuses the group already
                 // added. A different triple on the same key is a conflict.
-                if (used.TryGetValue(key, out (int, int, int) other))
+                if (used.TryGetValue(key, out (int Type, int Version, int Ordinal) other))
                 {
                     if (other != (type, version, ordinal))
                         throw new ConflictException(
                             $"enemy {i} (type {type} version {version}) shares a texture " +
-                            $"slot with type {other.Item1} version {other.Item2}");
+                            $"slot with type {other.Type} version {other.Version}");
                     continue;
                 }
 
@@ -190,7 +190,7 @@ public static class RdxEnemyRewriter
         RdxFile.Builder b = room.ToBuilder();
         b.Enemies = entries;
         b.Models = RdxPageList.FromPages(room.Models.BaseOffset, models, 64);
-        b.Motions = RdxPageList.FromPages(room.Motions.BaseOffset, [.. motions, .. menus], 4);
+        b.Motions = RdxPageList.FromPages(room.Motions.BaseOffset, [.. motions, .. laterMotions], 4);
         b.Textures = RdxTextureList.FromGroups(
             room.Textures.BaseOffset, textures, room.Textures.HeaderSize, 64);
         return b.ToFile();
