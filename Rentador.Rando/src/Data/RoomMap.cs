@@ -1,57 +1,110 @@
-using System.Text.Json.Serialization;
-
 namespace Rentador.Rando.Data
 {
-    [JsonConverter(typeof(OffsetSpecConverter))]
-    public readonly record struct OffsetSpec(int Start, int End)
+    /// <summary>
+    /// One enemy position from the enemy JSON. Room is text in the form RoomId.ParseBioRand
+    /// accepts.
+    /// </summary>
+    public sealed class EnemyPosition
     {
-        public bool IsRange => End != Start;
-
-        public bool Contains(int offset) => offset >= Start && offset <= End;
-
-        public override string ToString()
-            => IsRange ? $"0x{Start:X}-0x{End:X}" : $"0x{Start:X}";
-
-        public static OffsetSpec Parse(string text)
-        {
-            // The search starts at index 1 so a leading minus sign is not taken as the range dash.
-            // "0x10-0x20" splits into 16 and 32.
-            var dash = text.IndexOf('-', 1);
-
-            if (dash > 0)
-                return new OffsetSpec(ParseNumber(text[..dash]), ParseNumber(text[(dash + 1)..]));
-
-            var start = ParseNumber(text);
-            return new OffsetSpec(start, start);
-        }
+        public string Room { get; set; } = "";
+        public float X { get; set; }
+        public float Y { get; set; }
+        public float Z { get; set; }
+        public int D { get; set; }
+        public int F { get; set; }
 
         /// <summary>
-        /// A 0x prefix in either case means hex; anything else is decimal. Spaces are trimmed
-        /// first, so "0x10 - 0x20" also parses.
+        /// Parsed again on every read; the result is not cached.
         /// </summary>
-        private static int ParseNumber(string s)
-        {
-            s = s.Trim();
-            return s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
-                ? int.Parse(s.AsSpan(2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture)
-                : int.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
-        }
+        public Rentador.Formats.RoomId RoomId => Rentador.Formats.RoomId.ParseBioRand(Room);
     }
 
-    internal sealed class OffsetSpecConverter : JsonConverter<OffsetSpec>
+    public sealed class RoomMap
     {
-        public override OffsetSpec Read(ref System.Text.Json.Utf8JsonReader reader, Type typeToConvert, System.Text.Json.JsonSerializerOptions options)
-            => reader.TokenType switch
-            {
-                System.Text.Json.JsonTokenType.String => OffsetSpec.Parse(reader.GetString()!),
-                System.Text.Json.JsonTokenType.Number => new OffsetSpec(reader.GetInt32(), reader.GetInt32()),
-                _ => throw new System.Text.Json.JsonException($"Expected an offset, got {reader.TokenType}."),
-            };
+        /// <summary>
+        /// Looks up by the id's BioRandId string, so keys in Rooms must use that form. An unknown
+        /// room gives null.
+        /// </summary>
+        public MapRoom? GetRoom(Rentador.Formats.RoomId id)
+            => Rooms.TryGetValue(id.BioRandId, out var room) ? room : null;
 
-        public override void Write(System.Text.Json.Utf8JsonWriter writer, OffsetSpec value, System.Text.Json.JsonSerializerOptions options)
-        {
-            if (value.IsRange) writer.WriteStringValue(value.ToString());
-            else writer.WriteNumberValue(value.Start);
-        }
+        public MapStartEnd[] BeginEndRooms { get; set; } = Array.Empty<MapStartEnd>();
+
+        public Dictionary<string, MapRoom> Rooms { get; set; } = new();
     }
+
+    public sealed class MapStartEnd
+    {
+        public string? Start { get; set; }
+        public string? End { get; set; }
+        public bool? DoorRando { get; set; }
+    }
+
+    /// <summary>
+    /// Every list is nullable, so a key absent from the JSON stays null rather than empty, and
+    /// callers must check.
+    /// </summary>
+    public sealed class MapRoom
+    {
+        public int[]? Requires { get; set; }
+        public string[]? RequiresRoom { get; set; }
+        public MapRoomDoor[]? Doors { get; set; }
+        public MapRoomItem[]? Items { get; set; }
+        public MapRoomEnemies[]? Enemies { get; set; }
+        public DoorRandoSpec[]? DoorRando { get; set; }
+    }
+
+    public sealed class MapRoomDoorEntrance
+    {
+        public int X { get; set; }
+        public int Y { get; set; }
+        public int Z { get; set; }
+        public int D { get; set; }
+        public int Floor { get; set; }
+        public int Cut { get; set; }
+    }
+
+    public sealed class MapRoomItem
+    {
+        public int Id { get; set; }
+
+        public int? ItemId { get; set; }
+
+        public int? GlobalId { get; set; }
+        public int? Type { get; set; }
+        public int? Amount { get; set; }
+        public OffsetSpec[]? Offsets { get; set; }
+        public OffsetSpec[]? Nop { get; set; }
+        public string? Priority { get; set; }
+        public int[]? Requires { get; set; }
+        public string[]? RequiresRoom { get; set; }
+        public bool? DoorRando { get; set; }
+
+    }
+
+    /// <summary>
+    /// KeepState, KeepAi and KeepPositions default to false when absent. The others stay null, so
+    /// absent can be told apart from set.
+    /// </summary>
+    public sealed class MapRoomEnemies
+    {
+        public OffsetSpec[]? Nop { get; set; }
+        public int[]? ExcludeTypes { get; set; }
+        public int[]? IncludeTypes { get; set; }
+        public int? MaxDifficulty { get; set; }
+        public bool? Restricted { get; set; }
+        public bool KeepState { get; set; }
+
+        public bool KeepAi { get; set; }
+        public bool KeepPositions { get; set; }
+        public bool? DoorRando { get; set; }
+
+    }
+
+    public sealed class DoorRandoSpec
+    {
+        public string? Category { get; set; }
+        public OffsetSpec[]? Nop { get; set; }
+    }
+
 }
