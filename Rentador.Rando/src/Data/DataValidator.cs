@@ -218,17 +218,17 @@ public sealed class DataValidator
                     var triggers = states.Get(id!.Value);
                     // Type 0 states are doors: Prm0 is the stage, Prm1 the room and Prm2 the
                     // entrance. Type 3 is an event, and type 4 picks up item slot Prm0.
-                    var times = triggers.Where(s => s.Type == 0).ToList();
+                    var doorStates = triggers.Where(s => s.Type == 0).ToList();
                     if (triggers.Count == 0)
                     {
                         Error($"{label}: room has {states.StaticCount} trigger areas, no {id}, and no"
                             + " script makes it");
                         continue;
                     }
-                    if (times.Count == 0)
+                    if (doorStates.Count == 0)
                     {
                         // an event trigger: a set_door_call in the room has to go to the target
-                        if (triggers.Any(s => s.Type == 3))
+                        if (triggers.Any(s => s.Type == AotExamine))
                         {
                             var calls = opcodes.Where(o => o.Opcode == 0x33).ToList();
                             if (door.Target is not null &&
@@ -250,9 +250,9 @@ public sealed class DataValidator
                     // One matching door state is enough, since a trigger area can be a door to
                     // several places.
                     if (door.Target is not null &&
-                        !times.Any(s => s.Prm0 == target.Stage && s.Prm1 == target.Room))
+                        !doorStates.Any(s => s.Prm0 == target.Stage && s.Prm1 == target.Room))
                         Error($"{label}: trigger area {id} goes to " +
-                            $"{string.Join(", ", times.Select(s => s.Describe()))}");
+                            $"{string.Join(", ", doorStates.Select(s => s.Describe()))}");
                 }
             }
             else if (door.Id is null)
@@ -261,12 +261,12 @@ public sealed class DataValidator
                     $"{label}: no trigger area or script offsets (logic only)"));
             }
 
-            if (door.EntranceId is { } at2 && door.Target is not null && RoomTable.Contains(target))
+            if (door.EntranceId is { } entrance && door.Target is not null && RoomTable.Contains(target))
             {
                 var back = BackDoorEntrances(roomId, target);
                 // An empty set gives no warning, because the room's own doors may not lead there.
-                if (back.Count > 0 && !back.Contains(at2))
-                    Warn($"{label}: arrives at entrance {at2}, but doors from {key} come in" +
+                if (back.Count > 0 && !back.Contains(entrance))
+                    Warn($"{label}: arrives at entrance {entrance}, but doors from {key} come in" +
                         $" at {string.Join("/", back)}");
             }
         }
@@ -274,9 +274,8 @@ public sealed class DataValidator
         // ----- item pickups -----
         foreach (var pickup in room.Items ?? [])
         {
-            string label;
             pickups++;
-            label = $"item {pickup.Id}" + (pickup.GlobalId is { } g ? $" (global {g})" : "");
+            var label = $"item {pickup.Id}" + (pickup.GlobalId is { } g ? $" (global {g})" : "");
 
             if (pickup.Type is not { } type)
             {
@@ -304,7 +303,7 @@ public sealed class DataValidator
                 {
                     // a document read while an event runs
                     if (_data.Items.Get(type)?.IsDocument == true &&
-                        areaStates.Any(s => s.Type == 3))
+                        areaStates.Any(s => s.Type == AotExamine))
                     {
                         issues.Add(new ValidationIssue(IssueSeverity.Info, key,
                             $"{label}: document read through an event (not randomized)"));
@@ -375,14 +374,14 @@ public sealed class DataValidator
             return null;
         // The 16-bit value is little-endian in bytes 2 and 3. Bytes 0x34, 0x12 give 0x1234, and
         // the set must carry the same value in the same bytes.
-        var pyramid = (ushort)(flag.Bytes.Span[2] | flag.Bytes.Span[3] << 8);
+        var flagWord = (ushort)(flag.Bytes.Span[2] | flag.Bytes.Span[3] << 8);
 
         // Byte 1 of an if or else is treated as the length of its block. An if at 0x100 with byte
         // 1 = 0x20 covers offsets 0x101 to 0x11F, so a set at 0x110 is conditional and skipped.
         var taken = start.FirstOrDefault(o =>
             o.Name == "set" && o.Length >= 6 &&
             o.Bytes.Span[1] == 7 &&
-            (ushort)(o.Bytes.Span[2] | o.Bytes.Span[3] << 8) == pyramid &&
+            (ushort)(o.Bytes.Span[2] | o.Bytes.Span[3] << 8) == flagWord &&
             o.Bytes.Span[5] == 0 &&
             !start.Any(b => b.Name is "if" or "else" &&
                 b.Offset < o.Offset && b.Offset + b.Bytes.Span[1] > o.Offset));

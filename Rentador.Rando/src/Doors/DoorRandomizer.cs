@@ -31,7 +31,7 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
     // Rooms left out of the door graph: for Chris, the start room and the
     // switch room.
     private readonly HashSet<string> _skipped = settings.DoorCharacter is Character.Chris
-        ? ["1000", SwitchRoom]
+        ? [StartRoom, SwitchRoom]
         : [];
 
     /// Why the last Make gave up.
@@ -113,8 +113,8 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
         {
             foreach (var r in map.RequiresRoom ?? [])
                 Union(room, r);
-            foreach (var kv in (map.Items ?? []).Where(i => i.DoorRando != false))
-                foreach (var r in kv.RequiresRoom ?? [])
+            foreach (var item in (map.Items ?? []).Where(i => i.DoorRando != false))
+                foreach (var r in item.RequiresRoom ?? [])
                     Union(room, r);
         }
 
@@ -133,13 +133,13 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
         var start = StartOf(_character);
         var startGroup = groupOf[start];
         var endGroup = groupOf[EndRoom];
-        var atEnd = groupOf.Keys.Where(r => HasCategory(r, "segment")).Order(StringComparer.Ordinal).ToList();
+        var segmentRooms = groupOf.Keys.Where(r => HasCategory(r, "segment")).Order(StringComparer.Ordinal).ToList();
 
         // A segment room with a one-way bridge door splits its group in two:
         // the rooms reached from it without that door, and the rest. The
         // bridge counts only where its target lies in the rest.
         var bridges = new List<Bridge>();
-        foreach (var room in atEnd)
+        foreach (var room in segmentRooms)
         {
             if (stubs.FirstOrDefault(s => s.Room == room && s.Raw.IsBridgeEdge && s.Raw.NoReturn) is not { } door
                 || _skipped.Contains(door.OriginalTarget)
@@ -181,7 +181,7 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
         var reserved = new HashSet<int> { startGroup, endGroup };
         // These groups are placed through the before and after lists of the segments, never dealt
         // out as free groups.
-        reserved.UnionWith(atEnd.Select(r => groupOf[r]));
+        reserved.UnionWith(segmentRooms.Select(r => groupOf[r]));
         // A group is free when it is not reserved, has a room that is not
         // excluded, and none of its fixed doors leads out of it.
         var free = members.Keys.Order()
@@ -290,14 +290,14 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
         // A stranded door leads back into its own room and has no partner.
         void Strand(DoorStub s) => links[s] = new DoorLink(s, s.Room, s.Arrival, null);
 
-        bool Pairable(DoorStub s) =>
+        bool Pinned(DoorStub s) =>
             Special(s) || Excluded(s.Room) || Excluded(s.OriginalTarget) || inSegment.Contains(s.OriginalTarget);
-        bool GuardedReturn(DoorStub s) =>
-            s != bridgeDoor && Pairable(s) && inSegment.Contains(s.OriginalTarget);
+        bool KeepsLink(DoorStub s) =>
+            s != bridgeDoor && Pinned(s) && inSegment.Contains(s.OriginalTarget);
 
         // Room pairs joined by a door that keeps its vanilla link, both ways.
         var pairs = new HashSet<(string, string)>();
-        foreach (var s in segStubs.Where(GuardedReturn))
+        foreach (var s in segStubs.Where(KeepsLink))
         {
             pairs.Add((s.Room, s.OriginalTarget));
             pairs.Add((s.OriginalTarget, s.Room));
@@ -314,7 +314,7 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
                 continue;
             if (pairs.Contains((s.Room, s.OriginalTarget)))
                 kept.Add(s);
-            else if (!Pairable(s))
+            else if (!Pinned(s))
                 deferred.Add(s);
             else if (s.Fixed)
                 return new GrowResult($"{s} cannot be redirected", []);
@@ -324,10 +324,10 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
 
         // A kept two-way door can be walked unless it is locked. If its reverse door is an unblock
         // door, it can be walked only when it is an unblock door itself.
-        bool IsKind(DoorStub s) => !s.Raw.NoReturn && !IsLocked(s.Raw) && kept.Contains(s) &&
+        bool Walkable(DoorStub s) => !s.Raw.NoReturn && !IsLocked(s.Raw) && kept.Contains(s) &&
             (IsUnblock(s.Raw) || !kept.Any(b => b.Room == s.OriginalTarget && b.OriginalTarget == s.Room && IsUnblock(b.Raw)));
 
-        bool Asymmetric(string a, string b) =>
+        bool JoinedBothWays(string a, string b) =>
             kept.Any(s => s.Room == a && s.OriginalTarget == b && IsPlain(s)) &&
             kept.Any(s => s.Room == b && s.OriginalTarget == a && IsPlain(s));
 
@@ -344,7 +344,7 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
                 var current = pending.Pop();
                 // A room keeps the first block that reaches it.
                 if (block.TryAdd(current, nextBlock))
-                    foreach (var s in kept.Where(s => s.Room == current && Asymmetric(current, s.OriginalTarget)))
+                    foreach (var s in kept.Where(s => s.Room == current && JoinedBothWays(current, s.OriginalTarget)))
                         pending.Push(s.OriginalTarget);
             }
             nextBlock++;
@@ -364,7 +364,7 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
         // Only blocks with a free door can be joined by a link. Other blocks are reached only
         // through kept doors.
         var unconnected = Enumerable.Range(0, nextBlock).Where(b => !exitBlocks.Contains(b)).Where(b => segFree.Any(s => block[s.Room] == b)).ToHashSet();
-        var forward = segment.ToDictionary(r => r, r => kept.Where(s => s.Room == r && IsKind(s)).ToList());
+        var forward = segment.ToDictionary(r => r, r => kept.Where(s => s.Room == r && Walkable(s)).ToList());
 
         bool Usable(DoorStub s) => !links.ContainsKey(s) && s.Requires.Length == 0;
 
@@ -437,9 +437,9 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
             }
             else
             {
-                var far = open.Where(s => s.Requires.Length == 0).ToList();
+                var unrestricted = open.Where(s => s.Requires.Length == 0).ToList();
                 // Doors without requirements are preferred, decided by NextProbability(70).
-                var leaf = far.Count != 0 && rng.NextProbability(70) ? rng.NextOf(far) : rng.NextOf(open);
+                var leaf = unrestricted.Count != 0 && rng.NextProbability(70) ? rng.NextOf(unrestricted) : rng.NextOf(open);
                 var targets = unconnected.Order().ToList();
                 // With only one door left open, the next block must have a
                 // door to go on from.
@@ -463,21 +463,21 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
                 .SelectMany(b => block.Where(x => x.Value == b))
                 .SelectMany(x => forward[x.Key])
                 .Where(s => !connected.Contains(block[s.OriginalTarget]) && !exitBlocks.Contains(block[s.OriginalTarget]))
-                .Select(s => (block[s.OriginalTarget], depth[block[s.Room]] + 1))
+                .Select(s => (Block: block[s.OriginalTarget], Depth: depth[block[s.Room]] + 1))
                 .Distinct().Order().ToList();
             if (joinable.Count == 0)
                 break;
             // The lowest entry is taken, not a random one, so this step uses no randomness.
-            Connect(joinable[0].Item1, joinable[0].Item2);
+            Connect(joinable[0].Block, joinable[0].Depth);
         }
 
-        var rooms = block.Where(x => !connected.Contains(x.Value) && !exitBlocks.Contains(x.Value)).Select(x => x.Key).ToHashSet();
+        var unreached = block.Where(x => !connected.Contains(x.Value) && !exitBlocks.Contains(x.Value)).Select(x => x.Key).ToHashSet();
 
         if (!exitBlocks.Any(connected.Contains))
         {
             // The exit is linked from one of the deepest open doors.
-            var link = free.Where(s => s.Requires.Length == 0).ToList();
-            if (link.Count == 0)
+            var exitDoors = free.Where(s => s.Requires.Length == 0).ToList();
+            if (exitDoors.Count == 0)
                 return new GrowResult("the exit has no free door", []);
             if (open.Count == 0)
             {
@@ -488,18 +488,18 @@ public sealed class DoorRandomizer(RandoData data, ISet<string> saveRooms, Rando
                 return new GrowResult(null, leaf < 0 ? exitRooms : block.Where(x => x.Value == leaf).Select(x => x.Key).ToHashSet());
             }
             var deepest = open.Max(s => depth[block[s.Room]]);
-            var leaf2 = rng.NextOf([.. open.Where(s => depth[block[s.Room]] == deepest)]);
-            var linkLeaf = rng.NextOf(link);
-            Link(leaf2, linkLeaf);
-            open.Remove(leaf2);
+            var deepDoor = rng.NextOf([.. open.Where(s => depth[block[s.Room]] == deepest)]);
+            var exitDoor = rng.NextOf(exitDoors);
+            Link(deepDoor, exitDoor);
+            open.Remove(deepDoor);
         }
 
         foreach (var s in free.Where(s => !links.ContainsKey(s)))
             Strand(s);
 
         // Links made so far stay in place. Make clears them before it grows the segment again.
-        if (rooms.Count != 0)
-            return new GrowResult(null, rooms);
+        if (unreached.Count != 0)
+            return new GrowResult(null, unreached);
 
         // Leftover doors are paired at random with a door of another room.
         var orphans = rng.Shuffle(segFree.Where(s => !links.ContainsKey(s)));

@@ -86,7 +86,7 @@ public static class DoorTable
     /// room outside the run and have no row yet. Each is written as a locked entry that leads back to the room
     /// itself.
     /// </summary>
-    private static IEnumerable<DoorTable.Entry> Unlisted(IReadOnlySet<RoomId> run, List<DoorTable.Entry> entries,
+    private static IEnumerable<Entry> Unlisted(IReadOnlySet<RoomId> run, List<Entry> entries,
         RoomArchive archive)
     {
         // Matches on stage and room only, so every known case of a run room is scanned.
@@ -110,8 +110,8 @@ public static class DoorTable
             {
                 var b = op.Bytes.Span;
 
-                // Opcode 37 with a zero ninth byte: area in byte 1, stage and room in bytes 4 and 5.
-                if (op.Opcode == 37 && b.Length >= 9 && b[8] == 0)
+                // set_etc_atari2 with a zero ninth byte: area in byte 1, stage and room in bytes 4 and 5.
+                if (op.Opcode == SetEtcAtari2 && b.Length >= 9 && b[8] == 0)
                     triggers.Add((b[1], b[4], b[5]));
 
                 // Opcode 51: the area comes from the condition that guards it.
