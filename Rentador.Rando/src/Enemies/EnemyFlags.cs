@@ -82,13 +82,13 @@ namespace Rentador.Rando.Enemies
             .ToDictionary(g => g.Key, g => g.First().Flag);
 
         /// <summary>
-        /// <c>sub_34(flag, Enety, per-type)</c>: hide the actor if the flag is set. 4 bytes.
+        /// <c>set_ck_enemy(enemy, flag)</c>: hide the actor if the flag is set. 4 bytes.
         /// </summary>
         public static byte[] HideIfDead(int enemy, int flag) =>
             [SetCkEnemy, (byte)enemy, (byte)flag, (byte)(flag >> 8)];
 
         /// <summary>
-        /// <c>sub_0D(Enety, flag)</c>: set the flag when the actor dies. 4 bytes.
+        /// <c>ck_death(enemy, flag)</c>: set the flag when the actor dies. 4 bytes.
         /// </summary>
         public static byte[] MarkDeath(int enemy, int flag) =>
             [CkDeath, (byte)enemy, (byte)flag, (byte)(flag >> 8)];

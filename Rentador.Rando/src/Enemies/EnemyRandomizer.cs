@@ -210,7 +210,7 @@ public sealed class EnemyRandomizer
 
         EnemyFlags flags = EnemyFlags.Of(_archive);
         // Flags 0 to 511 that no room uses are queued for added copies.
-        foreach (int free in Enumerable.Range(0, 512).Where(f => !flags.Used.Contains(f))) _freeFlags.Enqueue(free);
+        foreach (int free in Enumerable.Range(0, EnemyFlags.Count).Where(f => !flags.Used.Contains(f))) _freeFlags.Enqueue(free);
         return result;
     }
 
@@ -334,10 +334,9 @@ public sealed class EnemyRandomizer
     }
 
     /// <summary>
-    /// The upper bound is MemoryPerEnemy, so changing that constant also changes the range of
-    /// directions.
+    /// A turn from -0x8000 up to 0x7FFF.
     /// </summary>
-    private int Direction() => _placeRng.Next(-0x8000, MemoryPerEnemy);
+    private int Direction() => _placeRng.Next(-0x8000, 0x8000);
 
     /// <summary>
     /// The room's reset flags, grown by freed bits when new copies are needed. A retry keeps what it had.
@@ -398,13 +397,13 @@ public sealed class EnemyRandomizer
     {
         // When another kind stays in the room, no single donor is reported.
         bool secondType = RdxEnemyLayout.Read(rebuilt).Enemies.Any(e => e.Type is > 0 and <= 30 && e.Type != kind.Type);
-        List<RoomId> rooms = [.. plan.Select(d => d.Room).Distinct()];
+        List<RoomId> donors = [.. plan.Select(d => d.Room).Distinct()];
         return new EnemyRoomChange(
             Room: room.Id,
             Key: room.Key, Count: count,
             OldTypes: [.. room.Targets.Select(t => t.Type)],
-            NewKind: kind, Donors: rooms,
-            SoundFrom: secondType ? null : rooms[0]
+            NewKind: kind, Donors: donors,
+            SoundFrom: secondType ? null : donors[0]
         );
     }
 

@@ -8,7 +8,7 @@ public static class EnemySounds
 {
     public const int BankType = 2, BankNo = 3;
 
-    public static List<RoomId> Write(GameData data, IReadOnlyCollection<EnemyRoomChange> changes, string directory, IReadOnlyDictionary<ushort, IReadOnlyDictionary<int, (byte[] Bytes, string Source)>>? players = null)
+    public static List<RoomId> Write(GameData data, IReadOnlyCollection<EnemyRoomChange> changes, string directory, IReadOnlyDictionary<ushort, IReadOnlyDictionary<int, (byte[] Bytes, string Name)>>? players = null)
     {
         List<RoomId> modified = [];
         // Both discs are opened first because a room's source bank may come from either disc.
@@ -53,7 +53,7 @@ public static class EnemySounds
                         modified.Add(change.Room);
                     }
                 }
-                foreach ((ushort file, IReadOnlyDictionary<int, (byte[] Bytes, string Source)> voices) in players ?? new Dictionary<ushort, IReadOnlyDictionary<int, (byte[] Bytes, string Source)>>())
+                foreach ((ushort file, IReadOnlyDictionary<int, (byte[] Bytes, string Name)> voices) in players ?? new Dictionary<ushort, IReadOnlyDictionary<int, (byte[] Bytes, string Name)>>())
                 {
                     // Player files are matched by their key, not by room.
                     int entry = Array.IndexOf(disc.Keys.ToArray(), file);

@@ -12,7 +12,7 @@ public static class EnemySpots
 
     public const float DoorDistance = 10f;
 
-    /// <summary>Высота врага, решающая, влезает ли ему кандидат под потолком.</summary>
+    /// <summary>The enemy's height, which decides whether a candidate spot fits under the ceiling.</summary>
     private const float EnemyHeight = 18f;
 
     private const float SameFloor = 1.5f;
@@ -35,7 +35,7 @@ public static class EnemySpots
 
     public static SpotMap Map(RdxFile room, IEnumerable<RdxVectorF> known)
     {
-        var known_ = known.ToList();
+        var knownPositions = known.ToList();
         var walls = room.Boundaries.ToArray().Select(b => Area.Of(b.Type, b.Flags1, b.Position, b.Size))
             .Where(a => a.On && a.Type <= 6).ToList();
         // The room height is a float at byte 24 of AfterCounts when at least 28 bytes exist;
@@ -83,7 +83,7 @@ public static class EnemySpots
         var boxes = walls.Where(w => w.Type is 0 or 1 or 4 or 5).Select(w => (w.MinX, w.MaxX, w.MinZ, w.MaxZ))
             .Concat(walls.Where(w => w.Type is 2 or 3).Select(w => (w.X - w.W, w.X + w.W, w.Z - w.W, w.Z + w.W)))
             .Concat(floor.Select(a => (a.MinX, a.MaxX, a.MinZ, a.MaxZ)))
-            .Concat((entrances.Concat(known_)).Select(p => (p.X, p.X, p.Z, p.Z)))
+            .Concat((entrances.Concat(knownPositions)).Select(p => (p.X, p.X, p.Z, p.Z)))
             .ToList();
         var reachable = new List<RdxVectorF>();
         if (boxes.Count > 0)
@@ -95,9 +95,9 @@ public static class EnemySpots
             var columns = (int)((maxX - minX) / Cell) + 1;
             var rows = (int)((maxZ - minZ) / Cell) + 1;
             if ((long)columns * rows > 2_000_000)
-                // Сетка слишком велика — кандидатов у этой комнаты нет, но пол, стены и входы отдаются как есть.
-                return new SpotMap(Floors(floor), Walls(walls), Array.Empty<RdxVectorF>(), Array.Empty<Spot>(), entrances, known_);
-            var seeds = entrances.Concat(known_)
+                // The grid is too large: the room gets no candidates, but its floor, walls and entrances are returned as they are.
+                return new SpotMap(Floors(floor), Walls(walls), Array.Empty<RdxVectorF>(), Array.Empty<Spot>(), entrances, knownPositions);
+            var seeds = entrances.Concat(knownPositions)
                 .Concat(floor.Select(a => new RdxVectorF((a.MinX + a.MaxX) / 2, a.Y, (a.MinZ + a.MaxZ) / 2)))
                 .OrderBy(p => p.Y)
                 .ToList();
@@ -171,9 +171,9 @@ public static class EnemySpots
             // This distance is three-dimensional, unlike Dist2.
             var further = spots.Where(s => entrances.All(e => Dist2(e, s.Position) + (e.Y - s.Position.Y) * (e.Y - s.Position.Y) >= distance * distance)).ToList();
             if (further.Count > 0)
-                return new SpotMap(Floors(floor), Walls(walls), reachable, further, entrances, known_);
+                return new SpotMap(Floors(floor), Walls(walls), reachable, further, entrances, knownPositions);
         }
-        return new SpotMap(Floors(floor), Walls(walls), reachable, Array.Empty<Spot>(), entrances, known_);
+        return new SpotMap(Floors(floor), Walls(walls), reachable, Array.Empty<Spot>(), entrances, knownPositions);
     }
 
     private static HashSet<(int, int)>? Fill((int, int) start, int columns, int rows, Func<int, int, bool> open, out bool escaped)
@@ -269,7 +269,7 @@ public static class EnemySpots
         IReadOnlyList<(int Type, float X, float Z, float W, float D, float Y, float H)> Walls,
         IReadOnlyList<RdxVectorF> Reachable, IReadOnlyList<Spot> Spots, IReadOnlyList<RdxVectorF> Entrances, IReadOnlyList<RdxVectorF> Known);
 
-    /// <param name="Room">Радиус пустого пространства вокруг спота — самый большой враг, который туда встаёт.</param>
+    /// <param name="Room">The radius of free space around the spot: the largest enemy that fits there.</param>
     public sealed record Spot(RdxVectorF Position, float Room)
     {
         /// <summary>
