@@ -15,7 +15,7 @@ public sealed partial class ItemGraph
     public required IReadOnlyList<ItemLocation> Locations { get; init; }
     public IReadOnlyDictionary<int, int> GameCopies { get; init; } = new Dictionary<int, int>();
 
-    //* Compiles the map into the graph with edges and items.
+    // Compiles the map into the graph with edges and items.
     public static ItemGraph Build(RandoData data, RandoSettings settings, DoorPlan? doors = null)
     {
         RoomMap map = data.Map;

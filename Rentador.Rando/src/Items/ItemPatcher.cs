@@ -147,8 +147,8 @@ public sealed class ItemPatcher
         // Insertion is deferred to the re-parsed copy so the raw bytes never shift. The offsets
         // that PatchItem and Nop rely on stay valid.
         var b = file.ToBuilder();
-        var sectors = b.Script;
-        var procs = Enumerable.Range(0, sectors.Count).Select(i => sectors[i]).ToList();
+        var script = b.Script;
+        var procs = Enumerable.Range(0, script.Count).Select(i => script[i]).ToList();
         // The script must hold at least one procedure.
         procs[0] = opcodes.Concat(procs[0].ToArray()).ToArray();
         b.Script = RdxScript.FromProcedures(procs);
@@ -193,7 +193,7 @@ public sealed class ItemPatcher
         // with opcode offsets and no map slot is retyped in the script only.
         bool offsets = item.Offsets is { Length: > 0 };
         // Resolving by the target type as well lets an already retyped room still find its slot.
-        var slot = item.ItemId ?? (offsets ? (int?)null : ResolveSlot(file, item.Id, from)
+        var slot = item.ItemId ?? (offsets ? null : ResolveSlot(file, item.Id, from)
             ?? ResolveSlot(file, item.Id, to)
             ?? throw new InvalidDataException($"{id.BioRandId} item {item.Id}: no item slot found"));
 
@@ -223,10 +223,10 @@ public sealed class ItemPatcher
         {
             var ops = CvScriptReader.ReadOpcodes(file)
                 .ToDictionary(o => o.Offset);
-            foreach (var span in item.Offsets!)
+            foreach (var spec in item.Offsets!)
             {
-                if (!ops.TryGetValue(span.Start, out var op))
-                    throw new InvalidDataException($"{id.BioRandId}: no opcode at {span}");
+                if (!ops.TryGetValue(spec.Start, out var op))
+                    throw new InvalidDataException($"{id.BioRandId}: no opcode at {spec}");
                 bool wrote = false;
                 foreach (int p in CvOpcodes.ItemPositions(op))
                 {
@@ -236,10 +236,10 @@ public sealed class ItemPatcher
                 }
                 // Nothing was written, but an argument already holding the target means the opcode
                 // was patched earlier.
-                if (wrote) Patches.Add(new(id, item.GlobalId!.Value, from, to, $"{op.Name} at {span}"));
+                if (wrote) Patches.Add(new(id, item.GlobalId!.Value, from, to, $"{op.Name} at {spec}"));
                 else if (!CvOpcodes.ItemPositions(op).Any(p => op.Bytes.Span[p] == to))
                     throw new InvalidDataException(
-                        $"{id.BioRandId}: {op.Name} at {span} does not hold item {from}");
+                        $"{id.BioRandId}: {op.Name} at {spec} does not hold item {from}");
             }
         }
 
@@ -309,9 +309,9 @@ public sealed class ItemPatcher
                             src[int.Parse(p.Where["item slot ".Length..])].Position) > 2)
                         continue;
                     int entry = iid + i * 36 + 4;
-                    var b2 = Room(variant);
-                    b2[entry] = (byte)p.To;
-                    b2[entry + 1] = (byte)(p.To >> 8);
+                    var variantBytes = Room(variant);
+                    variantBytes[entry] = (byte)p.To;
+                    variantBytes[entry + 1] = (byte)(p.To >> 8);
                     Patches.Add(new(variant, p.GlobalId, p.From, p.To, $"item slot {i} (as {p.Room})"));
                     // A variant row takes at most one patch.
                     break;

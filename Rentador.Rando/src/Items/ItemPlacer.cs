@@ -104,14 +104,14 @@ public sealed class ItemPlacer(ItemGraph graph, ItemCatalog items, RandoSettings
                     return;
                 }
 
-                DoorEdge out1way = res.Exits.FirstOrDefault()
+                DoorEdge oneWay = res.Exits.FirstOrDefault()
                     ?? throw new ItemPlacementException($"The logic is stuck after {node}: the end ({_graph.End}) cannot be reached.");
-                _log.Add($"--- through {out1way} (one way) ---");
-                node = out1way.To;
+                _log.Add($"--- through {oneWay} (one way) ---");
+                node = oneWay.To;
                 // Crossing into Chris's half resets the held keys, so Claire's keys never open
                 // Chris's doors. Without IncludeChris placement stops here, before the end is
                 // reached.
-                if (!Single && out1way.To.IsChris && !out1way.From.IsChris)
+                if (!Single && oneWay.To.IsChris && !oneWay.From.IsChris)
                 {
                     if (!_settings.IncludeChris)
                     {
@@ -369,7 +369,7 @@ public sealed class ItemPlacer(ItemGraph graph, ItemCatalog items, RandoSettings
             (Ratio: _settings.RatioGunpowder, ammo.Contains(18) ? [(35, 1.0)] : [])
         ];
         List<((int Type, double Weight)[] Set, double Weight)> pools =
-            [.. choices.Where(t => t.Ratio > 0 && t.Item2.Length > 0).Select(t => (t.Item2, (double)t.Ratio))];
+            [.. choices.Where(t => t.Ratio > 0 && t.Set.Length > 0).Select(t => (t.Set, (double)t.Ratio))];
         if (pools.Count == 0)
         {
             throw new ItemPlacementException("No item ratios are set.");

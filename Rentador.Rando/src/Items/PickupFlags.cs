@@ -8,9 +8,9 @@ namespace Rentador.Rando.Items;
 /// <summary>A script opcode that reads or sets a one-time event flag.</summary>
 /// <param name="Room">The room that contains the opcode.</param>
 /// <param name="Opcode">The opcode itself, holding its own copy of the bytes.</param>
-/// <param name="Flag">Which flag it reads or sets, 0-1023. See <see cref="CkItemJmpRow.Flag"/>.</param>
+/// <param name="Flag">Which flag it reads or sets, 0-1023.</param>
 /// <param name="IsPickup">Whether it is a <c>ck_item</c> or <c>set_ck_item</c> opcode.</param>
-/// <param name="Area">Byte 4 of a pickup opcode, -1 for the other uses. <see cref="CkItemEntry.Area"/></param>
+/// <param name="Area">Byte 4 of a pickup opcode, -1 for the other uses.</param>
 public sealed record PickupFlagUse(RoomId Room, CvOpcode Opcode, int Flag, bool IsPickup, int Area);
 
 /// <summary>

@@ -32,7 +32,7 @@ public static class StoryFlags {
             {
                 // Byte 1 is the checked item's global id. The length filter guarantees that byte
                 // exists.
-                found.Add(((int)c.Bytes.Span[1], id.Stage, id.Room));
+                found.Add((c.Bytes.Span[1], id.Stage, id.Room));
             }
         });
         return found.GroupBy(f => f.Global).ToDictionary(g => g.Key, g => g.Select(f => (f.Stage, f.Room)).ToHashSet());
@@ -131,7 +131,7 @@ public static class StoryFlags {
                 // the check lies in none of the rooms the spot is listed in
                 var onlyHere = s.Listings.All(l => !SameRoom(RoomId.ParseBioRand(l.Room), use.Room));
                 // Checks on flag 0x04 outside the spot's rooms are left as they are.
-                if (onlyHere && use.Flag == 0x04)
+                if (onlyHere && use.Flag == RoomTweaks.CourtyardFlag)
                 {
                     continue;
                 }
@@ -184,7 +184,7 @@ public static class StoryFlags {
         bool Key(Spot s) => data.Items.Get(s.OriginalType) is { IsKey: true, IsDocument: false };
 
         // exchanges flag 0x04 with the swap flag, if one is given
-        int Swapped(int flag) => swap is not { } other ? flag : flag == other ? 0x04 : flag == 0x04 ? other : flag;
+        int Swapped(int flag) => swap is not { } other ? flag : flag == other ? RoomTweaks.CourtyardFlag : flag == RoomTweaks.CourtyardFlag ? other : flag;
     }
 
     // pickup flag sets that can go: those in a room none of the spot's listings lie in, and those
@@ -217,20 +217,20 @@ public static class StoryFlags {
                 }
 
                 ops ??= [.. archive.ReadRoom(group.Key).ReadOpcodes()];
-                var infront = IfConditions(ops, set.Opcode.Offset);
+                var conditions = IfConditions(ops, set.Opcode.Offset);
                 // The flag id is the low 10 bits of little-endian bytes 2 and 3, so bytes 0x34
                 // 0x82 give 0x8234 & 0x3FF = 0x234. The match must name another flag whose pickups
                 // all lie outside this room.
-                var door = infront.FirstOrDefault(c => c.Name == "ck" && c.Bytes.Span[1] == 7 && ((c.Bytes.Span[2] | c.Bytes.Span[3] << 8) & 0x3FF) is var key && key != set.Flag && otherRooms[key] is { } puzzles && puzzles.Any() && puzzles.All(p => !SameRoom(p.Room, set.Room)));
+                var guard = conditions.FirstOrDefault(c => c.Name == "ck" && c.Bytes.Span[1] == 7 && ((c.Bytes.Span[2] | c.Bytes.Span[3] << 8) & 0x3FF) is var key && key != set.Flag && otherRooms[key] is { } pickups && pickups.Any() && pickups.All(p => !SameRoom(p.Room, set.Room)));
 
                 // When nothing matched, FirstOrDefault gives a default opcode, whose bytes are
                 // empty.
-                if (door.Bytes.Length != 0)
+                if (guard.Bytes.Length != 0)
                 {
                     // This decodes the same flag as the match above, and First cannot fail because
                     // that match required at least one pickup.
-                    var waitable = otherRooms[(door.Bytes.Span[2] | (door.Bytes.Span[3] << 8)) & 0x3FF].First();
-                    yield return (set.Room, set.Opcode, set.Flag, $"keeps its pickup when {waitable.Room.Name}'s (area {waitable.Area}) is taken");
+                    var pickup = otherRooms[(guard.Bytes.Span[2] | (guard.Bytes.Span[3] << 8)) & 0x3FF].First();
+                    yield return (set.Room, set.Opcode, set.Flag, $"keeps its pickup when {pickup.Room.Name}'s (area {pickup.Area}) is taken");
                 }
             }
         }
@@ -240,15 +240,15 @@ public static class StoryFlags {
     // at the given offset
     internal static List<CvOpcode> IfConditions(List<CvOpcode> ops, int offset)
     {
-        var h = new List<CvOpcode>();
-        // If no opcode has this offset, test is -1, the loop never runs and the result is empty.
-        var test = ops.FindIndex(o => o.Offset == offset);
-        for (var i = test - 1; i >= 0; i--)
+        var conditions = new List<CvOpcode>();
+        // If no opcode has this offset, index is -1, the loop never runs and the result is empty.
+        var index = ops.FindIndex(o => o.Offset == offset);
+        for (var i = index - 1; i >= 0; i--)
         {
             var o = ops[i];
             // An if's block ends at its offset plus 2 plus byte 1, so an if at 0x40 with length
             // 0x10 covers offsets below 0x52. Ifs that end at or before the opcode are skipped.
-            if (o.Name != "if" || o.Procedure != ops[test].Procedure || o.Offset + 2 + o.Bytes.Span[1] <= offset)
+            if (o.Name != "if" || o.Procedure != ops[index].Procedure || o.Offset + 2 + o.Bytes.Span[1] <= offset)
             {
                 continue;
             }
@@ -256,14 +256,14 @@ public static class StoryFlags {
             var j = i + 1;
             // Only the ck, cmpb and cmpw opcodes that directly follow the if count as its
             // conditions.
-            while (j < test && ops[j].Name is "ck" or "cmpb" or "cmpw")
+            while (j < index && ops[j].Name is "ck" or "cmpb" or "cmpw")
             {
-                h.Add(ops[j]);
+                conditions.Add(ops[j]);
                 j++;
             }
         }
 
-        return h;
+        return conditions;
     }
 
     // the spot now holding the origin's item: matched by order among the placed spots that originally
@@ -271,13 +271,13 @@ public static class StoryFlags {
     private static Spot? Holder(Dictionary<int, Spot> spots, ItemPlacementResult items, Spot origin)
     {
         var type = origin.OriginalType;
-        var made = spots.Values.Where(s => s.OriginalType == type && items.ByGlobalId.ContainsKey(s.GlobalId)).OrderBy(s => s.GlobalId).ToList();
-        var disp = spots.Values.Where(s => items.ByGlobalId.TryGetValue(s.GlobalId, out var a) && a.Type == type).OrderBy(s => s.GlobalId).ToList();
+        var origins = spots.Values.Where(s => s.OriginalType == type && items.ByGlobalId.ContainsKey(s.GlobalId)).OrderBy(s => s.GlobalId).ToList();
+        var holders = spots.Values.Where(s => items.ByGlobalId.TryGetValue(s.GlobalId, out var a) && a.Type == type).OrderBy(s => s.GlobalId).ToList();
         // Origin spots and current holders are paired by ascending global id. With origins 10 and
         // 20 and holders 5 and 30, origin 20 maps to 30. Any origin without a partner falls back
         // to the first holder.
-        var i = made.FindIndex(s => s.GlobalId == origin.GlobalId);
-        return i >= 0 && i < disp.Count ? disp[i] : disp.FirstOrDefault();
+        var i = origins.FindIndex(s => s.GlobalId == origin.GlobalId);
+        return i >= 0 && i < holders.Count ? holders[i] : holders.FirstOrDefault();
     }
 
     // the pickup flag of an item listing: a scripted one if known, else the lowest flag of the room's
