@@ -146,17 +146,17 @@ public sealed class MusicLibrary
     /// </summary>
     public static (short[][] pcm, int rate) DecodeOgg(byte[] ogg, double gain = 1.0)
     {
-        using var voice = new VorbisReader(new MemoryStream(ogg), closeOnDispose: true);
-        var rate = voice.SampleRate;
+        using var vorbis = new VorbisReader(new MemoryStream(ogg), closeOnDispose: true);
+        var rate = vorbis.SampleRate;
         // a single channel is copied to both sides; everything else becomes stereo
-        var channels = voice.Channels;
+        var channels = vorbis.Channels;
         var left = new List<short>();
         var right = new List<short>();
         // Room for 4096 frames of every channel, so each read can end on a whole frame.
         var buffer = new float[4096 * channels];
 
         int read;
-        while ((read = voice.ReadSamples(buffer, 0, buffer.Length)) > 0)
+        while ((read = vorbis.ReadSamples(buffer, 0, buffer.Length)) > 0)
         {
             // Walks one interleaved frame at a time. A trailing partial frame in a read is dropped
             // rather than read past read.

@@ -28,7 +28,7 @@ public static class MusicRandomizer
             bool OnDisc(int t) => discs.Any(d => d.Contains(t));
             // True when every disc holding from also holds to, so the slot still plays on each
             // disc it played on before.
-            bool Either(int from, int to) => discs.All(d => !d.Contains(from) || d.Contains(to));
+            bool Covers(int from, int to) => discs.All(d => !d.Contains(from) || d.Contains(to));
 
             // Sorting first makes the result depend only on the seed and the set of tracks, not on
             // catalog order.
@@ -41,19 +41,19 @@ public static class MusicRandomizer
             {
                 // Targets not yet given out; each is used once, so a full draw is a permutation of
                 // the category.
-                var has = rng.Shuffle(tracks);
+                var unused = rng.Shuffle(tracks);
                 var covered = new Dictionary<int, int>();
                 // OrderBy is stable, so the shuffle just before it breaks ties at random among
                 // slots with equally few candidates.
                 foreach (int from in rng.Shuffle(tracks)
-                    .OrderBy(f => tracks.Count(t => Either(f, t))))
+                    .OrderBy(f => tracks.Count(t => Covers(f, t))))
                 {
-                    var fits = has.Where(t => Either(from, t)).ToList();
+                    var fits = unused.Where(t => Covers(from, t)).ToList();
                     // Dead end: leaves covered short, and the attempt is thrown away below.
                     if (fits.Count == 0) { break; }
                     int to = rng.NextOf(fits);
                     covered[from] = to;
-                    has.Remove(to);
+                    unused.Remove(to);
                 }
                 // Only a draw that fills every slot is kept.
                 if (covered.Count == tracks.Count) { map = covered; }
@@ -155,7 +155,7 @@ public static class MusicRandomizer
         {
             // The list order is disc 1, disc 2, so list index d is disc d + 1 in Mix.
             using var afs = AfsArchive.Open(Path.Combine(data.Directory, $"BGM{disc}.AFS"));
-            return afs.Entries.Where(e => e.Size > 72)
+            return afs.Entries.Where(e => e.Size > Formats.Music.PlaceholderSize)
                 .Select(e => e.Index).ToHashSet();
         }).ToList();
 }

@@ -59,8 +59,8 @@ public static class MusicWriter
             progress?.Report("Writing " + name + "...");
             using var afs = AfsArchive.Open(Path.Combine(data.Directory, name));
             // The first entry of at most 72 bytes; First throws if the archive has none.
-            var titleCall = afs.Entries.First(e => e.Size <= 72);
-            AfsWriter.Write(afs, imports, discPath, afs.ReadEntry(titleCall.Index));
+            var placeholder = afs.Entries.First(e => e.Size <= Formats.Music.PlaceholderSize);
+            AfsWriter.Write(afs, imports, discPath, afs.ReadEntry(placeholder.Index));
         }
     }
 
@@ -85,7 +85,7 @@ public static class MusicWriter
             // same loudness.
             var adx = Adx.Decode(afs.ReadEntry(TitleCallEntry));
             imports[TitleCallEntry] = Convert(title,
-                MusicLibrary.Level(adx.Item1).Item1, loop: false);
+                MusicLibrary.Level(adx.Channels).rms, loop: false);
         }
         // Entry 2 holds the title image.
         if (titleScreen is not null) { imports[2] = titleScreen; }
@@ -97,8 +97,8 @@ public static class MusicWriter
     public static byte[] Convert(LibraryTrack track, double targetRms, bool loop = true)
     {
         var (frames, rate) = MusicLibrary.DecodeOgg(MusicLibrary.ReadOgg(track), 1d);
-        var (rms, count) = MusicLibrary.Level(frames);
-        double gainTo = MusicLibrary.MatchGain(rms, count, targetRms);
+        var (rms, peak) = MusicLibrary.Level(frames);
+        double gainTo = MusicLibrary.MatchGain(rms, peak, targetRms);
         // A gain within 1% is skipped; for example, 1.005 leaves the samples untouched.
         if (Math.Abs(gainTo - 1) > 0.01)
         {
