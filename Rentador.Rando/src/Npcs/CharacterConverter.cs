@@ -127,7 +127,7 @@ public static class CharacterConverter
             foreach (var (attributes, strips) in bands)
             {
                 polygons.Add(NjPolyChunk.Texture(attributes, 0x34, 0x01));
-                polygons.Add(NjStrip.Write(0x42, skeletonWinding, strips));
+                polygons.Add(NjStrip.Write(NjPolyChunk.StripUvhType, skeletonWinding, strips));
             }
 
             var min = vertices.Select(v => v.position).Aggregate(Vector3.Min);
@@ -142,7 +142,7 @@ public static class CharacterConverter
                 Center = center,
                 Radius = Math.Max(0.01f, vertices.Max(v => Vector3.Distance(v.position, center))),
             };
-            model.EvalFlags &= ~0x0000_0008u;
+            model.EvalFlags &= ~NjObject.EvalHide;
         }
 
         var pages = new List<Tim2Picture>();

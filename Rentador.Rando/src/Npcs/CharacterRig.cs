@@ -1,13 +1,13 @@
 namespace Rentador.Rando.Npcs
 {
     /// <summary>
-    /// In both rigs each Map row's MinrId equals its array position, 0 to 14. ParentRelation links
+    /// In both rigs each Map row's PartId equals its array position, 0 to 14. ParentRelation links
     /// a row to the next row of the same limb, and a null ends each three-row chain. Joint fields
     /// are object indices and stay below Objects.
     /// </summary>
     public sealed record CharacterRig(
         int Objects,
-        (int MinrId, int ParentObjectId, int ObjectMotionIndex, (int ParentMinrId, int ChildMinrId)? ParentRelation)[] Map,
+        (int PartId, int ParentObjectId, int ObjectMotionIndex, (int ChildPartId, int ChildObjectId)? ParentRelation)[] Map,
         int Pelvis,
         int Neck,
         int RightShoulder,

@@ -32,15 +32,15 @@ public sealed class NpcRandomizer(RandoData data, RoomArchive archive, Rng rng, 
         var forPlayers = this.ReadPlds(playerLooks.Values.ToHashSet());
         // Requested library ids that did not load, either missing or rejected by ReadPlds. These
         // are reported as MissingCharacters.
-        var pool = bioRandChars.Concat(playerLooks.Values).Where(c => !plds.ContainsKey(c) && !forPlayers.ContainsKey(c))
+        var missing = bioRandChars.Concat(playerLooks.Values).Where(c => !plds.ContainsKey(c) && !forPlayers.ContainsKey(c))
             .Distinct().Order(StringComparer.Ordinal).ToList();
-        var map = this.data.Npcs.Characters.Select(c => c.Name).ToList();
+        var names = this.data.Npcs.Characters.Select(c => c.Name).ToList();
         // Players are never in the shuffle. Without shuffle every character keeps its own look.
         // With no loaded library model, stock characters are deranged among themselves. Otherwise
         // each draws a distinct look from stock names plus library ids.
-        var looks = !this.shuffle ? map.ToDictionary(n => n, n => n)
-            : plds.Count == 0 ? this.Derange(map)
-                : this.Assign(map, [.. map,
+        var looks = !this.shuffle ? names.ToDictionary(n => n, n => n)
+            : plds.Count == 0 ? this.Derange(names)
+                : this.Assign(names, [.. names,
                     ..plds.Keys]);
         foreach (var (player, look) in playerLooks) {
             // A requested player look that failed to load falls back to the player's own name, so
@@ -80,7 +80,7 @@ public sealed class NpcRandomizer(RandoData data, RoomArchive archive, Rng rng, 
             var template = page.Models.First();
             var garment = textures.SelectMany(t => TextureEntry.Read(t.Span).Pictures).First(p => p is { Width: 256, Height: 256, ImageType: 5 });
             // Each character gets its own value, k * 16 apart. For example k = 2 gives 0x03A00020.
-            var converted = CharacterConverter.Convert(plds[donor], template, garment, (uint)(0x03A00000 + (k * 16)));
+            var converted = CharacterConverter.Convert(plds[donor], template, garment, CharacterConverter.FirstGlobalIndex + (uint)(k * 16));
             lookOf[c.Name] = (converted.Page.ToBytes(), [converted.Textures.ToBytes()]);
         }
 
@@ -126,7 +126,7 @@ public sealed class NpcRandomizer(RandoData data, RoomArchive archive, Rng rng, 
         }
 
         return new NpcResult(looks, predicted, skipped, this.Voices(looks, byName)) {
-            MissingCharacters = pool,
+            MissingCharacters = missing,
             PlayerFiles = this.PlayerFiles(looks, plds),
             PlayerSounds = this.HurtSounds(looks),
             StatusLooks = this.StatusLooks(looks)
@@ -158,7 +158,7 @@ public sealed class NpcRandomizer(RandoData data, RoomArchive archive, Rng rng, 
             return result;
         }
 
-        using var system = AfsArchive.Open(Path.Combine(game.Directory, "SYSTEM.AFS"));
+        using var system = AfsArchive.Open(Path.Combine(game.Directory, PlayerModel.Archive));
         foreach (var c in swapped) {
             foreach (var entry in PlayerModel.EntriesOf(c.Name)) {
                 result[entry] = PlayerModel.Replace(system.ReadEntry(entry), plds[looks[c.Name]], PlayerModel.GlobalIndexOf(entry));
@@ -205,18 +205,18 @@ public sealed class NpcRandomizer(RandoData data, RoomArchive archive, Rng rng, 
     }
 
     public static void WritePlayers(GameData game, IReadOnlyDictionary<int, byte[]> files, string directory) {
-        var card = Path.Combine(directory, "SYSTEM.AFS");
+        var target = Path.Combine(directory, PlayerModel.Archive);
         // No replacements deletes any output from an earlier run, so the stock archive is used.
         if (files.Count == 0) {
-            if (File.Exists(card)) {
-                File.Delete(card);
+            if (File.Exists(target)) {
+                File.Delete(target);
             }
 
             return;
         }
 
-        using var original = AfsArchive.Open(Path.Combine(game.Directory, "SYSTEM.AFS"));
-        AfsWriter.Write(original, files.ToDictionary(x => x.Key, x => x.Value), card);
+        using var original = AfsArchive.Open(Path.Combine(game.Directory, PlayerModel.Archive));
+        AfsWriter.Write(original, files.ToDictionary(x => x.Key, x => x.Value), target);
     }
 
     public static void WriteStatus(GameData game, IReadOnlyDictionary<int, StatusLook> looks, string directory) {
@@ -345,10 +345,10 @@ public sealed class NpcRandomizer(RandoData data, RoomArchive archive, Rng rng, 
             mono[i] = (short)((ch[0][i] + ch[1][i]) / 2);
         }
 
-        (double Level, int Max) got = MusicLibrary.Level([mono]);
+        (double Rms, int Peak) clipLevel = MusicLibrary.Level([mono]);
         // Loudness is matched to the stock entry being replaced.
-        var (stockLevel, _) = MusicLibrary.Level(Adx.Decode(original).Item1);
-        var gain = MusicLibrary.MatchGain(got.Level, got.Max, stockLevel);
+        var (stockLevel, _) = MusicLibrary.Level(Adx.Decode(original).Channels);
+        var gain = MusicLibrary.MatchGain(clipLevel.Rms, clipLevel.Peak, stockLevel);
         // Gains within 1% of unity leave the samples untouched. Larger ones clamp rather than
         // wrap.
         if (Math.Abs(gain - 1) > 0.01) {

@@ -58,13 +58,13 @@ public static class PlayerModel
                     data = converted.Page.Blocks.Single().Model.ToBytes((int) stream.Position + 4);
                 else if (block.Kind == ModelPageBlockKind.Model && model == PonytailModel)
                 {
-                    NjModel? strip = block.Model;
-                    if (strip != null)
+                    NjModel? ponytail = block.Model;
+                    if (ponytail != null)
                     {
-                        // Flag 8 is set on every object of the ponytail model only. All other
-                        // blocks go back byte for byte.
-                        foreach (NjObject strips in strip.Objects) strips.EvalFlags |= 8u;
-                        data = strip.ToBytes((int) stream.Position + 4);
+                        // The hide flag is set on every object of the ponytail model only. All
+                        // other blocks go back byte for byte.
+                        foreach (NjObject obj in ponytail.Objects) obj.EvalFlags |= NjObject.EvalHide;
+                        data = ponytail.ToBytes((int) stream.Position + 4);
                     }
                     else data = block.Data;
                 }
@@ -130,7 +130,7 @@ public static class PlayerModel
                 raw &= 0x7FFFFFFF;
                 // The scan stops at the first entry under 0x20 bytes, past the file's end, or
                 // without the expected signature word.
-                if (raw < 0x20 || data + raw > file.Length || BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(data)) != 0x324D4954) break;
+                if (raw < 0x20 || data + raw > file.Length || BinaryPrimitives.ReadUInt32LittleEndian(file.AsSpan(data)) != TextureRecord.Tim2Code) break;
                 banks.Add((file.AsSpan(data, (int) raw).ToArray(), aligned));
                 at = data + (int) raw;
             }

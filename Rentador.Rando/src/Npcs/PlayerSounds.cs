@@ -24,14 +24,14 @@ public static class PlayerSounds
 
     /// <summary>The pack with its bank-4 PCM swapped for the given clips;
     /// programs without a clip keep their own voice.</summary>
-    public static byte[] Replace(byte[] pack, IReadOnlyDictionary<int, (byte[] Data, string Format)> clips)
+    public static byte[] Replace(byte[] pack, IReadOnlyDictionary<int, (byte[] Data, string Name)> clips)
     {
         List<SoundBank> banks = SoundPacks.Parse(pack);
         int index = banks.FindIndex(b => b.Type == BankType && b.BankNo == BankNo);
         if (index < 0) throw new InvalidDataException("The player's sound pack has no bank 4.");
 
         byte[] bank = banks[index].Data.ToArray();
-        uint U32(byte[] b, int kv) => BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(kv));
+        uint U32(byte[] b, int offset) => BinaryPrimitives.ReadUInt32LittleEndian(b.AsSpan(offset));
         // The bank opens with four words: head offset, head size, PCM start and PCM length.
         int headAt = (int) U32(bank, 0), headSize = (int) U32(bank, 4), pcmStart = (int) U32(bank, 8), pcmLength = (int) U32(bank, 12);
         byte[] head = bank.AsSpan(headAt, headSize).ToArray();
@@ -48,7 +48,7 @@ public static class PlayerSounds
 
             if (program < ClipOf.Length && clips.TryGetValue(ClipOf[program], out var replacement))
             {
-                (short[] decoded, int from) = Decode(replacement.Data, replacement.Format);
+                (short[] decoded, int from) = Decode(replacement.Data, replacement.Name);
                 decoded = Resample(decoded, from, Rate);
 
                 // Clip 3 may run 3 s (66150 samples), and the others 1.2 s (26460).
@@ -56,11 +56,11 @@ public static class PlayerSounds
                 if (decoded.Length > limit) decoded = decoded[..limit];
 
                 // Matched to the clip it stands in for.
-                var (recordedPeak, recordedLevel) = MusicLibrary.Level([decoded]);
-                var (originalPeak, _) = MusicLibrary.Level([original]);
-                // Gain is matched to the original sample's peak. The result is clamped so loud
+                var (recordedRms, recordedPeak) = MusicLibrary.Level([decoded]);
+                var (originalRms, _) = MusicLibrary.Level([original]);
+                // Gain is matched to the original sample's RMS level. The result is clamped so loud
                 // samples saturate instead of wrapping.
-                double match = MusicLibrary.MatchGain(recordedPeak, recordedLevel, originalPeak);
+                double match = MusicLibrary.MatchGain(recordedRms, recordedPeak, originalRms);
                 for (int s = 0; s < decoded.Length; s++)
                     decoded[s] = (short) Math.Clamp(Math.Round(decoded[s] * match), short.MinValue, short.MaxValue);
 
