@@ -73,9 +73,9 @@ public static class Generator
                     starts.Add(StartInventory.Make("chris", data.Items, settings, rng));
             }
         }
-        var first2 = starts.FirstOrDefault(i => i.Character == first);
+        var firstInventory = starts.FirstOrDefault(i => i.Character == first);
         // With no start inventory for the first character, the weapon list falls back to [8].
-        var startWeapons = first2?.Weapons(data.Items).ToList() ?? [8];
+        var startWeapons = firstInventory?.Weapons(data.Items).ToList() ?? [8];
 
         DoorPlan? doorPlan = null;
         ItemGraph? itemGraph = null;
@@ -85,8 +85,7 @@ public static class Generator
         {
             saveRooms = SaveRoomKeys(data);
             progress?.Report("Making the door layout...");
-            var laid = MakeDoors(settings, data, startWeapons, StoryFlags.Rule(archive, data, settings));
-            var (plan, graph, laidItems, spent) = laid;
+            var (plan, graph, laidItems, spent) = MakeDoors(settings, data, startWeapons, StoryFlags.Rule(archive, data, settings));
             attempts = spent;
             itemGraph = graph;
             doorPlan = plan;
@@ -134,11 +133,11 @@ public static class Generator
         if (settings.RandomMusic && archive.Data is { } musicData)
         {
             var shuffleGames = settings.MusicGames.Select(g => g.ToLowerInvariant()).ToHashSet();
-            var keepVanilla = shuffleGames.Contains("recv");
+            var keepVanilla = shuffleGames.Contains(MusicLibrary.OwnGame);
             List<LibraryTrack> shuffleTracks = musicLibrary?.Tracks.Where(t => shuffleGames.Contains(t.Game)).ToList() ?? [];
             // "recv" stands for the original game's tracks and is never reported as missing. The
             // list is sorted so the output is the same on every run.
-            missingGames = shuffleGames.Where(g => g != "recv" && !(musicLibrary?.Games.Contains(g) ?? false)).Order().ToList();
+            missingGames = shuffleGames.Where(g => g != MusicLibrary.OwnGame && !(musicLibrary?.Games.Contains(g) ?? false)).Order().ToList();
             // When no library track matches the chosen games, the original tracks are kept so the
             // mix is never empty.
             if (shuffleTracks.Count == 0)
@@ -216,7 +215,7 @@ public static class Generator
     public static byte[]? TitlePicture(GameData data, GenerationResult result)
     {
         if (result.TitleBackground is not { } background) return null;
-        using var afs = AfsArchive.Open(Path.Combine(data.Directory, "ADV.AFS"));
+        using var afs = AfsArchive.Open(Path.Combine(data.Directory, MusicWriter.TitleArchive));
         return TitleScreen.Make(afs.ReadEntry(2), background, TitleScreen.Caption);
     }
 
@@ -326,7 +325,7 @@ public static class Generator
             NpcRandomizer.WriteStatus(installData, result.Npcs?.StatusLooks ?? new Dictionary<int, StatusLook>(), directory);
         }
 
-        Write("rando_doors.txt", result.DoorTable);
+        Write(DoorTable.FileName, result.DoorTable);
         Write("spoiler.txt", result.Spoiler);
         Write("graph.dot", result.GraphDot);
         Write("graph.dgml", result.GraphDgml);

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 namespace Rentador.Rando;
 
 /// <summary>
-/// Every configurable randomizer option. Plain record; the UI in the
-/// Site project edits these and the stream generator consumes them.
-/// Defaults match the JS reference page. <see cref="Seed"/> is the
-/// stream key; everything else shapes the output for that key.
+/// Every configurable randomizer option, as settings.json holds them.
+/// <see cref="Seed"/> is the stream key; everything else shapes the
+/// output for that key.
 /// </summary>
 public sealed record RandoSettings
 {
@@ -27,10 +26,8 @@ public sealed record RandoSettings
     public int AmmoQuantity { get; init; } = 8;
 
     /// <summary>
-    /// Weapon ids allowed into the drop pool (checkboxes in the UI).
-    /// Empty means none chosen; the pool never falls back to "every
-    /// weapon" silently &#8212; an empty selection is an error (exception
-    /// to the no-fallbacks rule).
+    /// Weapon ids allowed into the drop pool and the start inventory;
+    /// empty allows every weapon.
     /// </summary>
     public int[] Weapons { get; init; } = System.Array.Empty<int>();
 
@@ -40,14 +37,14 @@ public sealed record RandoSettings
     public bool StartSidePack { get; init; }
 
     public bool RandomEnemies { get; init; }
-    /// <summary>1 (easiest) .. 4 (hardest). Maps to engine level 0..3.</summary>
+    /// <summary>0 (easiest) .. 3 (hardest): which row of weights the enemy kinds are drawn by.</summary>
     public int EnemyDifficulty { get; init; } = 1;
-    /// <summary>Enemy id -> percent weight. Weights of 0 never spawn.</summary>
+    /// <summary>Enemy kind name -> ratio, 0 to 7, in place of the difficulty weights. Ratios of 0 never spawn.</summary>
     public Dictionary<string, int> EnemyRatios { get; init; } = new();
     public bool RandomEnemyPlacements { get; init; } = true;
-    /// <summary>0 removes rotated enemies, 1 keeps them, 2 duplicates them.</summary>
+    /// <summary>A room given new places gets from 1 up to 2 × (this + 1) - 1 enemies, within the kind's limit.</summary>
     public int EnemyQuantity { get; init; } = 2;
-    /// <summary>0 = no cap; otherwise spawn extra enemies per room up to this.</summary>
+    /// <summary>Sevenths of the rooms with spots that get enemies placed anew; the others are cleared.</summary>
     public int EnemyRooms { get; init; } = 5;
     public bool EnemiesInSaveRooms { get; init; }
 
@@ -60,13 +57,13 @@ public sealed record RandoSettings
     public string[] MusicGames { get; init; } = { "recv" };
 
     public bool RandomNpcs { get; init; }
-    /// <summary>ward, mayor, apple, xrogan; empty means all four.</summary>
+    /// <summary>Library character ids the NPCs' looks may come from; empty shuffles the stock looks.</summary>
     public string[] NpcCharacters { get; init; } = System.Array.Empty<string>();
 
     public bool RandomPlayers { get; init; }
-    /// <summary>recv, a, 1, 2, 5, tles3dv.</summary>
+    /// <summary>Library character id for Claire's look; empty draws one from the library.</summary>
     public string ClaireLook { get; init; } = "";
-    /// <summary>re2, 0, 1, 2, 5, 6, tlesmss.</summary>
+    /// <summary>Library character id for Chris's look; empty draws one from the library.</summary>
     public string ChrisLook { get; init; } = "";
 
     public bool RandomTitleCall { get; init; } = true;

@@ -43,12 +43,12 @@ public sealed record RoomTweak(
     {
         // With no flag the result is empty rather than null, so appending it adds no bytes.
         if (this.Flag is not { } flag) return [];
-        var (LayerIndex, FlagNumber, Value) = flag;
+        var (layer, number, value) = flag;
         // The flag number is written low byte first, so 0x0123 becomes 0x23, 0x01; bits above the
         // lowest 16 are dropped. The zero byte between it and the value keeps the command at six
         // bytes.
         return [
-            0x05, LayerIndex, (byte)FlagNumber, (byte)(FlagNumber >> 8), 0, Value
+            0x05, layer, (byte)number, (byte)(number >> 8), 0, value
         ];
     }
 

@@ -65,7 +65,7 @@ public static class SeedCheck
         }
         if (result.Doors is { } doors)
         {
-            problems.AddRange(CheckDoors(doors, Path.Combine(directory, "rando_doors.txt")));
+            problems.AddRange(CheckDoors(doors, Path.Combine(directory, DoorTable.FileName)));
         }
         // The ini is checked even when no items were placed.
         problems.AddRange(CheckIni(result, Path.Combine(directory, "rando.ini")));
@@ -88,8 +88,8 @@ public static class SeedCheck
             {
                 continue;
             }
-            byte[] index = Prs.Decompress(archive.ReadEntry(RoomTable.IndexOf(id)));
-            RdxFile rdx = new(index);
+            byte[] bytes = Prs.Decompress(archive.ReadEntry(RoomTable.IndexOf(id)));
+            RdxFile rdx = new(bytes);
             IReadOnlyList<CvOpcode> opcodes = CvScriptReader.ReadOpcodes(rdx);
             IReadOnlyList<CvOpcode>? orig = null;
             foreach (MapRoomItem item in items)
@@ -161,12 +161,12 @@ public static class SeedCheck
         // Opcodes are paired by procedure and opcode kind, on the assumption that the output only
         // inserts rows ahead of this one. If there are 3 such opcodes before, this is the second
         // (index 1), and there are 5 after, then it is taken to be index 3 of the output.
-        List<CvOpcode> old = before.Where(o => o.Procedure == op.Procedure && o.Opcode == op.Opcode).ToList();
-        List<CvOpcode> @new = after.Where(o => o.Procedure == op.Procedure && o.Opcode == op.Opcode).ToList();
+        List<CvOpcode> sameBefore = before.Where(o => o.Procedure == op.Procedure && o.Opcode == op.Opcode).ToList();
+        List<CvOpcode> sameAfter = after.Where(o => o.Procedure == op.Procedure && o.Opcode == op.Opcode).ToList();
         // If the output holds fewer of that kind than the input, pos can fall below zero, and that
         // gives null.
-        int pos = old.IndexOf(op) + @new.Count - old.Count;
-        return pos < 0 || pos >= @new.Count ? null : @new[pos];
+        int pos = sameBefore.IndexOf(op) + sameAfter.Count - sameBefore.Count;
+        return pos < 0 || pos >= sameAfter.Count ? null : sameAfter[pos];
     }
 
     private static IEnumerable<string> CheckDoors(DoorPlan plan, string path)

@@ -25,7 +25,7 @@ public static class Spoiler
         // The note appears only when Chris's rooms are excluded and doors are not random. A random
         // door route already picks one character for the whole run.
         sb.AppendLine($"Items: {(s.RandomItems ? s.ItemMode.ToString().ToLowerInvariant() : "off")}" + (s.RandomItems && !s.IncludeChris && !s.RandomDoors ? " (Claire's half only)" : ""));
-        sb.AppendLine($"Doors: {(s.RandomDoors ? $"random, {s.DoorCharacter} only, {s.DoorSegments} segments, size {s.DoorSegmentSize}/8" : "off")}");
+        sb.AppendLine($"Doors: {(s.RandomDoors ? $"random, {s.DoorCharacter} only, {s.DoorSegments} segments, size {s.DoorSegmentSize}/{DoorRandomizer.MaxSize}" : "off")}");
         if (s.StartSidePack)
             sb.AppendLine("Side pack: from the start");
         sb.AppendLine($"Enemies: {(s.RandomEnemies ? $"random, difficulty {s.EnemyDifficulty}" + EnemyMix(s, data) : "off")}");
@@ -72,22 +72,22 @@ public static class Spoiler
             sb.AppendLine();
         }
 
-        if (result.Items is { } items2)
+        if (result.Items is { } placement)
         {
             sb.AppendLine("Key items, in the order the logic expects them");
             sb.AppendLine("----------------------------------------------");
-            foreach (var item in items2.KeyOrder)
+            foreach (var item in placement.KeyOrder)
             {
                 // With a door plan, one character plays every room. Without one, the owner follows
                 // whether the item's room is one of Chris's.
                 var who = result.Doors?.Character.ToString() ?? (item.Location.Room.IsChris ? "Chris" : "Claire");
                 sb.AppendLine($"  {items.NameOf(item.Type),-28} {RoomLabel(item.Location.Room.Id)}  ({who})");
             }
-            if (items2.GivenKeys.Count > 0)
+            if (placement.GivenKeys.Count > 0)
             {
                 sb.AppendLine();
                 sb.AppendLine("  Handed over by the game (not randomized):");
-                foreach (var (name, type) in items2.GivenKeys)
+                foreach (var (name, type) in placement.GivenKeys)
                     sb.AppendLine($"    {items.NameOf(type)} ({name})");
             }
             sb.AppendLine();
@@ -95,7 +95,7 @@ public static class Spoiler
             sb.AppendLine("-------------------");
             // Rooms are ordered by their key string with ordinal comparison, and pickups inside a
             // room by global id, so the same seed gives the same text.
-            foreach (var byRoom in items2.ByGlobalId.Values.GroupBy(a => a.Location.Room).OrderBy(g => g.Key.Key, StringComparer.Ordinal))
+            foreach (var byRoom in placement.ByGlobalId.Values.GroupBy(a => a.Location.Room).OrderBy(g => g.Key.Key, StringComparer.Ordinal))
             {
                 sb.AppendLine($"  {RoomLabel(byRoom.Key.Id)}");
                 foreach (var a in byRoom.OrderBy(a => a.Location.GlobalId))
@@ -219,7 +219,7 @@ public static class Spoiler
     static string MusicFrom(RandoSettings s, GenerationResult result)
     {
         // When every selected game is "recv", nothing is added to the music line.
-        if (s.MusicGames.All(g => g == "recv")) return "";
+        if (s.MusicGames.All(g => g == MusicLibrary.OwnGame)) return "";
         var from = s.MusicGames.Select(MusicLibrary.DisplayName).ToList();
         var text = ", with music from " + string.Join(", ", from);
         if (result.MissingMusicGames.Count != 0)
@@ -228,5 +228,5 @@ public static class Spoiler
     }
 
     static string EnemyMix(RandoSettings s, RandoData data)
-        => s.EnemyRatios.Count == 0 ? "" : ", mix " + string.Join(", ", data.Enemies.Types.Select(k => $"{k.Name} {k.RatioIn(s)}/{7}"));
+        => s.EnemyRatios.Count == 0 ? "" : ", mix " + string.Join(", ", data.Enemies.Types.Select(k => $"{k.Name} {k.RatioIn(s)}/{EnemyKind.MaxRatio}"));
 }
