@@ -3,11 +3,11 @@ using Rentador.Rando.Data;
 namespace Rentador.Rando;
 
 /// <summary>
-/// A room variant that the wirings dump reports as <c>— skip</c>.
+/// A change to one room's script: a nop, a byte patch or a flag set as the room starts.
 /// </summary>
-/// <param name="Room">The warp name.</param>
-/// <param name="Mode">When the variant applies.</param>
-/// <param name="Why">The investigation notes.</param>
+/// <param name="Room">The room's key, as the map names it.</param>
+/// <param name="Mode">When the fix applies.</param>
+/// <param name="Why">Why the room needs it.</param>
 public sealed record RoomTweak(
     string Room,
     TweakMode Mode,
@@ -53,7 +53,7 @@ public sealed record RoomTweak(
     }
 
     /// <summary>
-    /// Whether this variant runs under the given settings.
+    /// Whether this fix runs under the given settings.
     /// </summary>
     public bool AppliesTo(RandoSettings settings) => this.Mode switch
     {
